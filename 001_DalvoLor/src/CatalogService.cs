@@ -308,8 +308,8 @@ public sealed class CatalogService : IDisposable
                     baseDirectory,
                     PlatformRuntimeIdentity.IsLocalVerification,
                     "",
-                    ownsCatalogShortcut: false,
-                    removeLegacyHandle: false);
+                    includeCommonPrograms: false,
+                    preserveShortcuts: false);
             }
             else if (reconcileShellEntries && standalone)
             {

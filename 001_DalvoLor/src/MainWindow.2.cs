@@ -455,7 +455,7 @@ namespace DalvoLor
             if (nativeWorkspace?.IsRunning != true || text.Length > 1800000) return;
             var data = webSerializer.Deserialize<Dictionary<string, object>>(text);
             string type = MessageString(data, "type");
-            // These message types are never buffered for native polling.
+            // Only these message types are buffered for native polling.
             if (!new[] { "account-center", "account-auth-state", "notice", "product-progress", "settings-update-progress", "settings-error", "catalog-refresh-state", "coreldraw-targets", "feedback-state", "native-command-complete", "open-account-settings", "open-about", "product-seats", "membership-purchase", "payment-result", "invite-history", "account-notice", "activities", "native-feedback-state", "native-organizer-open", "native-organizer-state", "native-font-settings-open", "native-font-settings-state", "native-font-settings-closed", "native-font-settings-error", "native-font-closed", "native-font-open", "native-converter-open" }
                 .Contains(type))
                 return;

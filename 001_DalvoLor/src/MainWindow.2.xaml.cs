@@ -123,6 +123,8 @@ namespace DalvoLor
                 ShowSharedModuleFromBroker,
                 ImportPhotoModelFromBrokerAsync);
             sessionBroker.DownloadPhotoModel = DownloadPhotoModelFromBrokerAsync;
+            sessionBroker.ShowNativeWorkspace = OpenNativeWorkspace;
+            sessionBroker.ReadStartupStatus = ReadStartupStatusAsync;
             // This runs on the UI thread because ReadProductUpdate uses window state. A started
             // read that finds an update only queues it here.
             sessionBroker.ReadProductUpdate = (key, version, start) => Dispatcher.InvokeAsync(() =>

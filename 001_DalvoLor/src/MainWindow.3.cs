@@ -33,7 +33,7 @@ namespace DalvoLor
                 if (operation == "import")
                 {
                     string[] paths = ((System.Collections.IEnumerable)message["paths"]).Cast<string>().ToArray();
-                    var paired = await Task.Run(() => NativeConverterModel.AllowedPairsForPaths(paths));
+                    var paired = await Task.Run(() => NativeConverterModel.Import(paths, lifetime.Token));
                     // The workspace may have changed account while paths were paired off the UI
                     // thread, so stale results are dropped instead of going into another account's
                     // queue.
@@ -56,12 +56,7 @@ namespace DalvoLor
                     ReleasePolicySnapshot.Require(releaseView, view.Product));
                 var trust = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<CatalogSource>(
                     File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog-source.json")));
-                using (CdrRuntime runtime = await Task.Run(() => new CdrRuntime(
-                    PlatformLocations.LocalPlatformRoot,
-                    installed,
-                    productEnvelope,
-                    sessionBroker.BaseUri,
-                    trust)))
+                using (CdrRuntime runtime = await Task.Run(() => CdrRuntime.Open(productEnvelope, trust, installed)))
                 using (var warmupLimit = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token))
                 {
                     warmupLimit.CancelAfter(TimeSpan.FromSeconds(30));

@@ -731,7 +731,7 @@ namespace DalvoLor
                 session = null;
                 ShowSignedOut();
                 await ReleaseOrganizerSessionAsync();
-                await ReleaseFontSessionAsync(completeLogout: true);
+                await ReleaseFontSessionAsync(closeWindow: true);
                 return false;
             }
             catch

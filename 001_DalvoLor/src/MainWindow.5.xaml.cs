@@ -109,9 +109,9 @@ public partial class MainWindow : Window
                 if (pendingInviteUpdate?.Id == MessageString(message, "requestId")) pendingInviteUpdate = null;
             }
             else if (string.Equals(action, "copy-invite-package", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync();
-            else if (string.Equals(action, "reuse-invite-package", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(reuse: true);
-            else if (string.Equals(action, "copy-invite-website", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(website: true);
-            else if (string.Equals(action, "copy-activity-link", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(activity: true);
+            else if (string.Equals(action, "reuse-invite-package", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(selectLocal: true);
+            else if (string.Equals(action, "copy-invite-website", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(includeWebsite: true);
+            else if (string.Equals(action, "copy-activity-link", StringComparison.Ordinal)) await CopyAccountInviteCodeAsync(activityLink: true);
             else if (string.Equals(action, "invite-history", StringComparison.Ordinal)) await SendInviteHistoryAsync(message);
             else if (string.Equals(action, "open-prerequisite-help", StringComparison.Ordinal)) OpenPrerequisiteHelp(MessageString(message, "prerequisiteId"));
             else if (string.Equals(action, "notice-action", StringComparison.Ordinal))

@@ -452,6 +452,7 @@ namespace DalvoLor
 
         private async Task AuthenticateFromWebAsync(Dictionary<string, object> message, string nativeRequestId = "")
         {
+            void SendAuthResult(string text, bool error = false, bool busy = false, bool success = false) => SendAuthState(text, error, busy, success, nativeRequestId);
             var mode = MessageString(message, "mode");
             var username = MessageString(message, "username").Trim();
             var password = MessageString(message, "password");
@@ -483,6 +484,7 @@ namespace DalvoLor
 
         private async Task SendRegistrationEmailVerificationCodeFromWebAsync(Dictionary<string, object> message, string nativeRequestId = "")
         {
+            void SendEmailCodeResult(string text, bool error = false, bool busy = false) => SendAuthState(text, error, busy, false, nativeRequestId);
             string email = MessageString(message, "email").Trim();
             if (!email.Contains('@') || email.Length > 254)
             { SendEmailCodeResult("请输入有效的邮箱地址。", true); return; }
@@ -495,6 +497,7 @@ namespace DalvoLor
 
         private async Task SendPasswordResetEmailCodeFromWebAsync(Dictionary<string, object> message, string nativeRequestId = "")
         {
+            void SendPasswordResetEmailCodeResult(string text, bool error = false, bool busy = false) => SendAuthState(text, error, busy, false, nativeRequestId);
             string email = MessageString(message, "email").Trim();
             if (!email.Contains('@') || email.Length > 254)
             { SendPasswordResetEmailCodeResult("请输入有效的注册邮箱。", true); return; }
@@ -509,6 +512,7 @@ namespace DalvoLor
 
         private async Task ResetPasswordByEmailFromWebAsync(Dictionary<string, object> message, string nativeRequestId = "")
         {
+            void SendPasswordResetSubmitResult(string text, bool error = false, bool busy = false, bool success = false) => SendAuthState(text, error, busy, success, nativeRequestId);
             string email = MessageString(message, "email").Trim();
             string code = MessageString(message, "code").Trim();
             string password = MessageString(message, "password");
@@ -529,12 +533,14 @@ namespace DalvoLor
 
         private void StartQqPasswordResetFromWeb(string nativeRequestId = "")
         {
+            void SendPasswordResetSubmitResult(string text, bool error = false, bool busy = false, bool success = false) => SendAuthState(text, error, busy, success, nativeRequestId);
             OpenExternal(AccountApi.QqPasswordResetUrl(), "无法打开 QQ 密码重置");
             SendPasswordResetSubmitResult("请在浏览器完成 QQ 验证和密码重置，然后返回客户端登录。", false, false);
         }
 
         private async Task StartQqLoginFromWebAsync(string nativeRequestId = "")
         {
+            void SendAuthResult(string text, bool error = false, bool busy = false, bool success = false) => SendAuthState(text, error, busy, success, nativeRequestId);
             // Any previous QQ attempt is cancelled first so only one poll for the login result
             // runs at a time.
             CancelQqLogin();

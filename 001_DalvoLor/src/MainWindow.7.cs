@@ -454,7 +454,7 @@ namespace DalvoLor
             // The category comes from the calling method's name through CallerMemberName, so
             // renaming one of the listed methods moves its errors into PLATFORM.
             var category = (operation == nameof(ExecuteProductActionAsync) || operation == nameof(UninstallAsync)) ? "INSTALL" :
-                (operation is nameof(CheckSoftwareUpdatesAsync) or nameof(ResumeProductUpgradeAsync) or nameof(PrefetchSoftwareUpdateAsync) or nameof(CheckPlatformUpdateAsync) or nameof(ApplyPreparedPlatformUpdateAsync) or nameof(UpgradePlatformForProductAsync)) ? "UPDATE" :
+                (operation is nameof(ResumeProductUpgradeAsync) or nameof(CheckPlatformUpdateAsync) or nameof(ApplyPreparedPlatformUpdateAsync) or nameof(UpgradePlatformForProductAsync)) ? "UPDATE" :
                 operation == nameof(DownloadPhotoModelFromBrokerAsync) ? "DOWNLOAD" :
                 (operation is nameof(ImportPhotoModelFromBrokerAsync) or nameof(ImportPhotoModelWithoutPlatformWindowAsync) or nameof(EnsureProductsWebViewAsync)) ? "RUNTIME" :
                 (operation is nameof(AuthenticateFromWebAsync) or nameof(StartQqLoginFromWebAsync) or nameof(ResetPasswordByEmailFromWebAsync) or nameof(ClaimDeviceAfterLoginAsync) or nameof(SendRegistrationEmailVerificationCodeFromWebAsync) or nameof(SendPasswordResetEmailCodeFromWebAsync) or nameof(RestoreSessionAsync) or nameof(RedeemAccountCodeAsync)) ? "AUTH" : "PLATFORM";

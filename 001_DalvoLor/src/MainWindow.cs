@@ -90,12 +90,12 @@ namespace DalvoLor
         private bool softwareUpdateChecking;
         private bool updateAudienceResolved;
         private AccountSession inviteCodeOwner;
-        private (string, string, string)? pendingSharedModule;
+        private (string kind, string productKey, string version)? pendingSharedModule;
         private bool runtimePackImporting;
         private PlatformUpdateRelease availablePlatformUpdate;
         private PreparedPlatformUpdate preparedPlatformUpdate;
         private bool resumingProductUpgrade;
-        private (string, bool, string, string)? productUpgradeConfirmation;
+        private (string ProductKey, bool ForceClose, string BaseSession, string CatalogChannel)? productUpgradeConfirmation;
         private CancellationTokenSource automaticPlatformDownload;
         private DateTime lastInstallationCacheCleanupUtc;
         private bool idleMaintenanceRunning;
@@ -552,7 +552,7 @@ namespace DalvoLor
             // arrives, before focus can move to another window.
             var targetSnapshot = method == "fonts.apply" || method == "fonts.selection" ? fontWindow?.Targets.Capture() : null;
             IntPtr owningWindow = new WindowInteropHelper((Window)fontWindow ?? this).Handle;
-            return ExecuteFontCommandAsync(message, reply => SendFontReply(origin, reply), kind => SendFontReply(origin, new Pair<string, string>("font-host-state", kind)), targetSnapshot, owningWindow, CancellationToken.None);
+            return ExecuteFontCommandAsync(message, reply => SendFontReply(origin, reply), kind => SendFontReply(origin, new { type = "font-host-state", hostKind = kind }), targetSnapshot, owningWindow, CancellationToken.None);
         }
     }
 }

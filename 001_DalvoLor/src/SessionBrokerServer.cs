@@ -30,6 +30,7 @@ namespace DalvoLor
         private SessionBrokerTransport transport;
         public Func<string, string, bool, Task<SessionBrokerResponse>> ReadProductUpdate { get; set; }
         public Action ShowNativeWorkspace { get; set; }
+        public Func<Task<SessionBrokerResponse>> ReadStartupStatus { get; set; }
         public Func<string, string, string, Task<SessionBrokerResponse>> DownloadPhotoModel { get; set; }
         private readonly Func<string, CancellationToken, Task<SessionBrokerResponse>> importPhotoModel;
         private readonly object modelImportGate = new object();
@@ -411,6 +412,12 @@ namespace DalvoLor
                     showSharedModule("font-workspace", "erp-font-manager", "");
                     return new SessionBrokerResponse { Ok = true, Status = "shown" };
                 }
+                case "installation-startup-status":
+                {
+                    return ReadStartupStatus == null
+                        ? new SessionBrokerResponse { Ok = false, Status = "ui_starting" }
+                        : await ReadStartupStatus();
+                }
                 case "show-platform":
                 {
                     showPlatform(false);
@@ -418,7 +425,7 @@ namespace DalvoLor
                 }
                 case "show-native-workspace":
                 {
-                    showPlatform(false);
+                    (ShowNativeWorkspace ?? (() => showPlatform(false)))();
                     return new SessionBrokerResponse { Ok = true, Status = "shown" };
                 }
                 case "request-product-update":
