@@ -96,7 +96,7 @@ namespace DalvoLor
             finally{try{if(Directory.Exists(staging))Directory.Delete(staging,true);}catch{}}
         }
 
-        private static string ReadEnvelope(string bundlePath)
+        internal static string ReadEnvelope(string bundlePath)
         {
             var file=new FileInfo(Path.GetFullPath(bundlePath));
             // The size limit is checked before the archive is opened. The limit is 4 GiB (4 ×
@@ -183,6 +183,6 @@ namespace DalvoLor
         /// <summary>
         /// Produces a lowercase hex digest with no separators, 64 characters for SHA-256.
         /// </summary>
-        private static string Hash(Stream stream){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
+        internal static string Hash(Stream stream){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
     }
 }
