@@ -382,7 +382,7 @@ namespace DalvoLor.Maintenance
                                     StringComparison.OrdinalIgnoreCase));
                             ProductRegistrationManager.Register(product, installed,
                                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                                    "ValriTro.exe"));
+                                    "DalvoLorMaintenance.exe"));
                         }
                         else
                         {
@@ -633,7 +633,7 @@ namespace DalvoLor.Maintenance
                     "--product " + plan.Product.ProductKey, executable);
             }
             ProductRegistrationManager.Register(plan.Product, activated,
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValriTro.exe"));
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoLorMaintenance.exe"));
             // The companion product is installed only when both the product and its route are
             // present. It goes through the same engine, so it shares the runtime pack store and
             // object root.
@@ -648,7 +648,7 @@ namespace DalvoLor.Maintenance
                         "--product " + plan.CdrProduct.ProductKey, cdrExecutable);
                 }
                 ProductRegistrationManager.Register(plan.CdrProduct, cdrActivated,
-                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValriTro.exe"));
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoLorMaintenance.exe"));
             }
         }
 
@@ -808,7 +808,7 @@ namespace DalvoLor.Maintenance
 
         private static int Usage()
         {
-            Console.Error.WriteLine("Usage: ValriTro --install|--repair <productKey> <edition> | --uninstall|--uninstall-legacy <productKey> | --import-runtime-bundle <path-b64>");
+            Console.Error.WriteLine("Usage: DalvoLorMaintenance --install|--repair <productKey> <edition> | --uninstall|--uninstall-legacy <productKey> | --import-runtime-bundle <path-b64>");
             return 1;
         }
 
