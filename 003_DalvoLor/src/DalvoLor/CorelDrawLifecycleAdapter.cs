@@ -104,6 +104,16 @@ namespace DalvoLor
         public bool HasInstalledAddonDirectories()
             => targets.Discover().SelectMany(item => item.AddonDirectories).Any(Directory.Exists);
 
+        /// <summary>
+        /// A recorded add-on state that cannot be read refuses the move before anything is staged,
+        /// since Install could not tell which directories it owns.
+        /// </summary>
+        public string ValidateTransition(SoftwareProduct product, PlatformProductState installed)
+        {
+            try { ReadState(installed); return null; }
+            catch (InvalidDataException exception) { return exception.Message; }
+        }
+
         public void Uninstall(SoftwareProduct product, PlatformProductState state)
         {
             var adapterState = ReadState(state);

@@ -23,6 +23,9 @@ namespace DalvoLor
         );
 
         void Uninstall(SoftwareProduct product, PlatformProductState state);
+
+        /// <summary>Returns null when the move from the installed state is allowed, else the reason.</summary>
+        string ValidateTransition(SoftwareProduct product, PlatformProductState installed);
     }
 
     public enum PlatformInstallationIntentKind

@@ -46,6 +46,14 @@ namespace DalvoLor
             if (string.Equals(adapterId, "coreldraw-addon-v1", StringComparison.OrdinalIgnoreCase)) return new CorelDrawLifecycleAdapter();
             throw new InvalidDataException("未知生命周期适配器：" + adapterId);
         }
+        /// <summary>
+        /// Data epochs are decimal revision numbers, such as "2" and "3" of the font manager.
+        /// </summary>
+        public static bool SupportsDataEpoch(string productKey, string epoch) { return Regex.IsMatch(epoch ?? "", "^[0-9]{1,9}$"); }
+        /// <summary>
+        /// Only a product with a lifecycle adapter has an adapter that judges its transition.
+        /// </summary>
+        public static bool TransitionExecutes(SoftwareProduct product) { return !string.IsNullOrWhiteSpace(product.LifecycleAdapter) && !string.Equals(product.LifecycleAdapter, "none", StringComparison.OrdinalIgnoreCase); }
     }
     public sealed class CorelDrawInstallTarget
     {

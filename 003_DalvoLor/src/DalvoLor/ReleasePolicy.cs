@@ -467,7 +467,7 @@ namespace DalvoLor
                 !ProductLifecycleAdapterFactory.SupportsDataEpoch(product.ProductKey, product.DataCompatibilityEpoch!))
                 throw new InvalidDataException(product.Name + " 的数据修订边界未登记对应的生命周期适配器。");
             var legacy = ProductLifecycleAdapterFactory.TransitionExecutes(product)
-                ? ProductLifecycleAdapterFactory.Create(product).ValidateTransition(product, installed)
+                ? ProductLifecycleAdapterFactory.Create(product.LifecycleAdapter).ValidateTransition(product, installed)
                 : null;
             if (legacy != null) throw new InvalidDataException(legacy);
             var current = ProductTransitionPolicy.Validate(product, installed);

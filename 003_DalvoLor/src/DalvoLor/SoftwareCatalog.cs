@@ -424,6 +424,10 @@ namespace DalvoLor
 
         public string Channel { get; set; } = "stable";
 
+        public string ReleaseChannel { get; set; } = "";
+
+        public string BuildFlavor { get; set; } = "";
+
         public string Edition { get; set; } = "";
 
         public string ActiveVersionDirectory { get; set; } = "";

@@ -157,7 +157,7 @@ namespace DalvoLor {
    // online test.
    if(File.Exists(Safe(platformRoot,"local-verification.identity"))&&!PlatformRecoveryLocator.IsPreservedLegacyOnlineTest(platformRoot))throw new InvalidDataException("此模块入口不接受 LOCAL 身份。");
    byte[] bytes=ReadHeld(Safe(platformRoot,"organizer-host.json"),128*1024,result);VerifySignature(bytes,ReadHeld(Safe(platformRoot,"organizer-host.json.sig"),1024,result));
-   var value=json.Deserialize<SignedAiDesignLocalOverride.Host>(Utf8(bytes));if(value==null||value.version!=2||value.protocol!=2||value.generation<1||value.productKey!="platform"||value.channel!=platformChannel||value.clients==null||value.clients.Count<1||value.clients.Count>64)throw new InvalidDataException("UI 模块不属于当前签名安装通道。");
+   var value=json.Deserialize<PlatformRecoveryLocator.Host>(Utf8(bytes));if(value==null||value.version!=2||value.protocol!=2||value.generation<1||value.productKey!="platform"||value.channel!=platformChannel||value.clients==null||value.clients.Count<1||value.clients.Count>64)throw new InvalidDataException("UI 模块不属于当前签名安装通道。");
    // Exactly one platform client must list both executables. Each listed file is re-hashed and
    // held open until the lease is disposed.
    var clients=value.clients.Where(c=>c!=null&&c.role=="platform"&&c.productKey=="platform").ToArray();if(clients.Length!=1||clients[0].executable!="DalvoLor.exe"||clients[0].files==null||clients[0].files.Count<2||clients[0].files.Count>64||!clients[0].files.ContainsKey("DalvoLor.exe")||!clients[0].files.ContainsKey("DalvoLor.Core.dll"))throw new InvalidDataException("UI 模块平台文件身份不完整。");foreach(var file in clients[0].files)if(Hash(ReadHeld(Safe(platformRoot,file.Key.Replace('\\','/')),64*1024*1024,result))!=Digest(file.Value))throw new InvalidDataException("UI 模块平台载荷校验失败。");
@@ -201,7 +201,7 @@ namespace DalvoLor {
    if(!File.Exists(path)&&!File.Exists(path+".sig"))return "test";
    byte[] bytes=Read(path,128*1024);
    if(!authority.VerifyData(bytes,Read(path+".sig",1024),HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))throw new CryptographicException("UI 模块安装通道签名无效。");
-   var value=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<SignedAiDesignLocalOverride.Host>(Utf8(bytes));
+   var value=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<PlatformRecoveryLocator.Host>(Utf8(bytes));
    if(value==null||!SupportedChannel(value.channel))throw new InvalidDataException("UI 模块安装通道无效。");
    return value.channel;
   }
