@@ -54,14 +54,14 @@ namespace DalvoLor
         }
 
         /// <summary>
-        /// A launcher target is replaced by its per-user or all-users recovery entry
-        /// (ProductRecoveryEntry), which ProductShellEntries.IsOwnedShortcut accepts as that launcher;
-        /// any other target stays as it is.
+        /// The shortcut targets the launcher itself. ProductRecoveryEntry.Ensure would place a
+        /// recovery copy for it, but the DalvoLor.ProductEntry.exe resource it copies is not in
+        /// this source, so allUsers goes unused.
         /// </summary>
         public static void CreateAtPath(string path, string target, string arguments, string iconPath, bool allUsers)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var entry = ProductRecoveryEntry.Ensure(target, allUsers);
+            var entry = target;
             var type = Type.GetTypeFromProgID("WScript.Shell", true);
             object shell = null;
             object shortcut = null;
