@@ -118,6 +118,7 @@ namespace DalvoLor
                 ShowActivated = false;
                 ShowInTaskbar = false;
             }
+            accountApi.ConfigureSessionPersistence(sessionStore.Load, sessionStore.ReadOnlineSession, sessionStore.SaveOnlineSession);
             sessionBroker = new SessionBrokerServer(sessionStore, accountApi, feedbackService,
                 ShowFromBroker,
                 ShowSharedModuleFromBroker,
