@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using System.Windows.Interop;
