@@ -68,11 +68,11 @@ public partial class MainWindow : Window
             }
             else if (string.Equals(action, "set-theme", StringComparison.Ordinal))
             {
-                // An unknown or missing theme value falls back to Auto instead of failing the
+                // An unknown or missing theme value falls back to System instead of failing the
                 // request.
                 var mode = Enum.TryParse<AppearanceMode>(MessageString(message, "value"), true, out var parsed)
                     ? parsed
-                    : AppearanceMode.Auto;
+                    : AppearanceMode.System;
                 themeService.Set(mode, Resources);
                 ApplyThemeIcon();
                 SendProductsToWeb();

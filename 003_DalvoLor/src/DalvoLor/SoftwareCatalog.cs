@@ -80,6 +80,12 @@ namespace DalvoLor
         public int MaximumWindowsBuild { get; set; } = int.MaxValue;
 
         public List<string> ReleaseNotes { get; set; } = new List<string>();
+
+        /// <summary>
+        /// The progress title while this release downloads; left out of JSON.
+        /// </summary>
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public string Label { get { return "正在下载印广云 v" + Version; } }
     }
 
     public sealed class RuntimePackRelease
