@@ -129,11 +129,11 @@ namespace DalvoLor
                 displayed["offline"] = true;
                 displayed["message"] = "当前显示本机保存的账号与权益信息；实际离线使用以有效签名授权为准。余额、购买及云端服务需联网确认。";
                 displayed["error"] = false;
-                // Balance, seats, referral, campaign, membership and print quota are removed from
+                // Balance, seats, referral, limited campaign, membership and print quota are removed from
                 // the cached copy, so values that need a server check are never shown as current
                 // while offline.
                 displayed.Remove("balance"); displayed.Remove("seats"); displayed.Remove("referral");
-                displayed.Remove("campaign"); displayed.Remove("membership"); displayed.Remove("printQuota");
+                displayed.Remove("limitedCampaign"); displayed.Remove("membership"); displayed.Remove("printQuota");
                 PostWorkspaceJson(webSerializer.Serialize(displayed));
                 return true;
             }

@@ -185,10 +185,14 @@
     if (node) showProgress(node, message);
   });
 
+  var catalogBarBusy = false;
   Y.on('catalog-refresh-state', function (message) {
     var bar = Y.$('catalogBar');
-    bar.hidden = !message.busy && !message.message;
-    bar.textContent = message.message || (message.busy ? '正在刷新软件列表…' : '');
+    // An empty, non-busy state only clears the busy look; the last result message stays shown.
+    if (!message.busy && !message.message) { if (catalogBarBusy) bar.hidden = true; catalogBarBusy = false; return; }
+    catalogBarBusy = !message.message;
+    bar.hidden = false;
+    bar.textContent = message.message || '正在刷新软件列表…';
     bar.className = message.error ? 'bar error' : 'bar';
   });
 
@@ -380,7 +384,7 @@
   Y.on('organizer-state', function (message) {
     var result = Y.state.organizer = message.result || {};
     Y.text('organizerVersion', message.version ? 'v' + message.version : '');
-    Y.message('organizerMessage', result.ok === false ? (result.error || '整理服务暂不可用。') : '', result.ok === false);
+    Y.message('organizerMessage', result.ok === false ? (result.error || result.message || '整理服务暂不可用。') : '', result.ok === false);
     if (result.settings && result.settings.output) Y.$('organizerOutput').value = result.settings.output;
     var box = Y.$('organizerState');
     box.textContent = '';

@@ -180,10 +180,10 @@ internal static class Program
     }
 
     /// <summary>
-    /// Arguments without spaces, tabs or quotes are passed as they are. Everything else uses the
-    /// full Windows quoting rules.
+    /// Non-empty arguments without spaces, tabs or quotes are passed as they are. Everything else,
+    /// the empty argument included, uses the full Windows quoting rules.
     /// </summary>
-    private static string Quote(string value) => value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
+    private static string Quote(string value) => value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
         ? value : StandardUserLaunch.QuoteArgument(value);
 }
 

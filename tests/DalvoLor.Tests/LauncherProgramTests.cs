@@ -18,17 +18,17 @@ namespace DalvoLor.Tests
         public void Dispose() { install.Dispose(); }
 
         [Theory]
-        [InlineData("demo-tool", new[] { "--open", "a b" }, "--open a b")]
-        [InlineData("receive-assistant", new string[0], "--background")]
+        [InlineData("demo-tool", new[] { "--open", "a b", "" }, "[--open][a b][]")]
+        [InlineData("receive-assistant", new string[0], "[--background]")]
         public void StartsTheInstalledProduct(string productKey, string[] arguments, string expected)
         {
             var version = Path.Combine(install.ProgramRoot, "Apps", productKey, "versions", "1.0.0-1-0a1b2c3d");
             Directory.CreateDirectory(version);
             var started = Path.Combine(install.Home, "started.txt");
             // The entry is a script (mono starts a file that is not a managed exe directly); it
-            // writes its arguments aside first, so the file appears complete.
+            // writes its arguments aside first, each in brackets, so the file appears complete.
             var entry = Path.Combine(version, "demo.exe");
-            File.WriteAllText(entry, "#!/bin/sh\necho \"$*\" > '" + started + ".tmp' && mv '" + started + ".tmp' '" + started + "'\n");
+            File.WriteAllText(entry, "#!/bin/sh\nprintf '[%s]' \"$@\" > '" + started + ".tmp' && mv '" + started + ".tmp' '" + started + "'\n");
             Process.Start("chmod", "+x " + entry).WaitForExit();
             install.WriteState(new PlatformProductState
             {
