@@ -128,7 +128,7 @@ namespace DalvoLor.Tests
                     ["Product"] = new SoftwareProduct
                     {
                         ProductKey = "photo-layout-tool", Name = "证件照", Version = "3.5.41", Status = "ready", EntryRelativePath = "photo.exe",
-                        Routes = { new ProductRoute { Components = { new ProductComponent { ArchiveType = "content-v1", Files = { UserInstall.FileOf("photo.exe", new byte[0]) } } } } }
+                        Routes = { new ProductRoute { Components = { new ProductComponent { ArchiveType = "content-v1", Files = { UserInstall.FileOf("photo.exe", Encoding.UTF8.GetBytes("photo"), Path.Combine(directory, "objects")) } } } } }
                     },
                     ["DataCompatibilityEpoch"] = "1", ["MinimumUpdaterVersion"] = "0.0.1", ["promotionEligible"] = true
                 });
@@ -250,11 +250,27 @@ namespace DalvoLor.Tests
             }));
         }
 
-        public static ProductComponentFile FileOf(string path, byte[] content) => new ProductComponentFile
+        /// <summary>
+        /// With objectsRoot, the file is one deflated content object, written there as
+        /// &lt;download-sha256&gt;.ygyobj and named at the URL the code builds for it.
+        /// </summary>
+        public static ProductComponentFile FileOf(string path, byte[] content, string objectsRoot = null)
         {
-            Path = path, SizeBytes = content.Length,
-            Sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(content)).Replace("-", "").ToLowerInvariant()
-        };
+            var file = new ProductComponentFile { Path = path, SizeBytes = content.Length, Sha256 = Sha256(content) };
+            if (objectsRoot == null) return file;
+            var packed = new MemoryStream();
+            using (var deflate = new DeflateStream(packed, CompressionMode.Compress, true)) deflate.Write(content, 0, content.Length);
+            var download = Sha256(packed.ToArray());
+            File.WriteAllBytes(Path.Combine(objectsRoot, download + ".ygyobj"), packed.ToArray());
+            file.Objects.Add(new ContentObject
+            {
+                Sha256 = file.Sha256, SizeBytes = content.Length, DownloadSha256 = download, DownloadSizeBytes = packed.Length,
+                Url = "https://cdn.dalvolor.example/downloads/dalvolor/objects/v1/" + download + ".ygyobj"
+            });
+            return file;
+        }
+
+        private static string Sha256(byte[] content) => BitConverter.ToString(SHA256.Create().ComputeHash(content)).Replace("-", "").ToLowerInvariant();
 
         public static void Write(ZipArchive zip, string name, byte[] bytes)
         {

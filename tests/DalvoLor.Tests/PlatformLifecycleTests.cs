@@ -38,7 +38,7 @@ namespace DalvoLor.Tests
             var release = new PlatformUpdateRelease
             {
                 Enabled = true, ReleaseSequence = 7, Version = version, Architecture = "x64", SizeBytes = bytes.Length, Sha256 = sha,
-                Url = "https://cdn.dalvolor.cn/downloads/dalvolor/DalvoLor-" + version + ".exe"
+                Url = "https://cdn.dalvolor.example/downloads/dalvolor/DalvoLor-" + version + ".exe"
             };
             Directory.CreateDirectory(Updates);
             var path = Path.Combine(Updates, "DalvoLor-" + version + "-" + sha.Substring(0, 16).ToLowerInvariant() + ".exe");
@@ -130,7 +130,7 @@ namespace DalvoLor.Tests
         public void SelectUpdatePicksOnlyANewerRelease(string appVersion, bool picked)
         {
             var release = Installer().Release;
-            var catalog = new SoftwareCatalog { PlatformUpdate = release, AllowedDownloadHosts = { "cdn.dalvolor.cn" } };
+            var catalog = new SoftwareCatalog { PlatformUpdate = release, AllowedDownloadHosts = { "cdn.dalvolor.example" } };
             Assert.Equal(picked ? release : null, PlatformUpdateService.SelectUpdate(catalog, appVersion, "x64"));
         }
 

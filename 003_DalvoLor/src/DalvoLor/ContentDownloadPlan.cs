@@ -59,7 +59,7 @@ namespace DalvoLor
                         CdnDownloadPolicy.Validate(chunk.Url);
                         // The URL must be rebuilt exactly from the download hash. Any other host,
                         // path or letter case is rejected.
-                        string expected = "https://cdn.contentstore.example/downloads/dalvolor/objects/v1/"
+                        string expected = "https://cdn.dalvolor.example/downloads/dalvolor/objects/v1/"
                             + chunk.DownloadSha256 + ".ygyobj";
                         if (chunk.Url != expected) throw new InvalidDataException("内容对象必须使用统一且与哈希匹配的地址。");
                         // The same content hash may be used by several files, but every use must

@@ -43,7 +43,7 @@ namespace DalvoLor
                 || !uri.IsDefaultPort
                 || !string.IsNullOrEmpty(uri.UserInfo)
                 || !string.Equals(uri.Host,
-                                  "cdn.dalvolor.cn",
+                                  "cdn.dalvolor.example",
                                   StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("下载仅允许印广云腾讯 CDN，禁止直连源站。请联系管理员修正下载目录。");
