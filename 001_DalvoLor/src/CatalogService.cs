@@ -189,10 +189,6 @@ public sealed class CatalogService : IDisposable
 
     public async Task<(SoftwareCatalog Catalog, bool FromSource)> LoadAsync(string channel = "stable", string token = "")
     {
-        var cached = await LoadCachedAsync(channel).ConfigureAwait(false);
-        // A valid cached policy wins, and its result is reported as not from source because no
-        // network request was made.
-        if (cached != null) return (cached, false);
         string catalogPath = Path.Combine(baseDirectory, "catalog.json");
         var catalog = CatalogFile.Read(catalogPath);
         // The bundled catalog is validated before the source file is considered, so a broken local

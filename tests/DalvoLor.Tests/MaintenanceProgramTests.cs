@@ -123,22 +123,7 @@ namespace DalvoLor.Tests
                 install.Trust(key);
                 var directory = Path.Combine(install.Home, "integrated");
                 Directory.CreateDirectory(Path.Combine(directory, "objects"));
-                var release = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
-                {
-                    ["Product"] = new SoftwareProduct
-                    {
-                        ProductKey = "photo-layout-tool", Name = "证件照", Version = "3.5.41", Status = "ready", EntryRelativePath = "photo.exe",
-                        Routes = { new ProductRoute { Components = { new ProductComponent { ArchiveType = "content-v1", Files = { UserInstall.FileOf("photo.exe", Encoding.UTF8.GetBytes("photo"), Path.Combine(directory, "objects")) } } } } }
-                    },
-                    ["DataCompatibilityEpoch"] = "1", ["MinimumUpdaterVersion"] = "0.0.1", ["promotionEligible"] = true
-                });
-                var releaseId = ReleasePolicySnapshot.Hash(release);
-                var policy = UserInstall.Sign(key, new Dictionary<string, object>
-                {
-                    ["SchemaVersion"] = 1, ["PolicyRevision"] = 1, ["ExpiresUtc"] = DateTimeOffset.UtcNow.AddDays(1).ToString("O"),
-                    ["Releases"] = new[] { new ImmutableRelease { ReleaseId = releaseId, Payload = release } },
-                    ["Targets"] = new Dictionary<string, object> { ["stable"] = new Dictionary<string, string> { ["photo-layout-tool"] = releaseId } }
-                });
+                var (policy, releaseId) = UserInstall.SignedPolicy(key, "photo-layout-tool", Path.Combine(directory, "objects"));
                 File.WriteAllBytes(Path.Combine(directory, "release-policy-envelope.json"), policy);
                 File.WriteAllBytes(Path.Combine(directory, "integrated-install.json"), UserInstall.Sign(key, new Dictionary<string, object>
                 {
@@ -248,6 +233,30 @@ namespace DalvoLor.Tests
                 Algorithm = "RSA-SHA256", Payload = text,
                 Signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(text), "SHA256"))
             }));
+        }
+
+        /// <summary>
+        /// A release policy, signed with key, whose stable target is one release of productKey:
+        /// photo.exe with content, its content object written into objectsRoot.
+        /// </summary>
+        public static (byte[] Policy, string ReleaseId) SignedPolicy(RSACryptoServiceProvider key, string productKey, string objectsRoot)
+        {
+            var release = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            {
+                ["Product"] = new SoftwareProduct
+                {
+                    ProductKey = productKey, Name = productKey, Version = "3.5.41", ReleaseSequence = 1, Status = "ready", EntryRelativePath = "photo.exe",
+                    Routes = { new ProductRoute { Components = { new ProductComponent { ArchiveType = "content-v1", Files = { FileOf("photo.exe", Encoding.UTF8.GetBytes("photo"), objectsRoot) } } } } }
+                },
+                ["DataCompatibilityEpoch"] = "1", ["MinimumUpdaterVersion"] = "0.0.1", ["promotionEligible"] = true
+            });
+            var releaseId = ReleasePolicySnapshot.Hash(release);
+            return (Sign(key, new Dictionary<string, object>
+            {
+                ["SchemaVersion"] = 1, ["PolicyRevision"] = 1, ["ExpiresUtc"] = DateTimeOffset.UtcNow.AddDays(1).ToString("O"),
+                ["Releases"] = new[] { new ImmutableRelease { ReleaseId = releaseId, Payload = release } },
+                ["Targets"] = new Dictionary<string, object> { ["stable"] = new Dictionary<string, string> { [productKey] = releaseId } }
+            }), releaseId);
         }
 
         /// <summary>

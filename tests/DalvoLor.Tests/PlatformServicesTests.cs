@@ -5,7 +5,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -153,6 +155,46 @@ namespace DalvoLor.Tests
                 var conflict = await cloud.ExecuteAsync("online-1", "a-1", true, body, CancellationToken.None);
                 Assert.False(conflict.Ok);
                 Assert.Equal("conflict", conflict.Status);
+            }
+        }
+
+        [Fact]
+        public async Task EveryCatalogLoadIsBoundToItsPolicySnapshot()
+        {
+            using (var folders = new TempFolders())
+            using (var key = new RSACryptoServiceProvider(2048))
+            {
+                folders.Write("programs/catalog.json", File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.json")));
+                folders.Write("programs/catalog-source.json", new JavaScriptSerializer().Serialize(new CatalogSource
+                    { Enabled = true, ReleasePolicyUrl = CatalogService.PublicReleasePolicyUrl, RsaPublicKeyXml = key.ToXmlString(false) }));
+                Directory.CreateDirectory(folders.Path("objects"));
+                var policy = new PolicyServer(UserInstall.SignedPolicy(key, "demo-tool", folders.Path("objects")).Policy);
+                using (var catalogs = new CatalogService(folders.Path("programs"), folders.Path("platform"), policy, new PlatformStateStore(folders.Path("state"))))
+                {
+                    await catalogs.LoadAsync("stable", "");
+                    var (catalog, fromSource) = await catalogs.LoadAsync("stable", "");
+                    Assert.True(fromSource);
+                    Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.NotModified }, policy.Answers.ToArray());
+                    Assert.Equal(catalog.ReleasePolicyEnvelopePath, ReleasePolicySnapshot.Require(catalog, catalog.Products.Single()));
+                }
+            }
+        }
+
+        /// <summary>The release policy URL: the signed policy with its ETag, 304 to a request that carries it.</summary>
+        private sealed class PolicyServer : HttpMessageHandler
+        {
+            private readonly byte[] policy;
+            private readonly EntityTagHeaderValue etag = new EntityTagHeaderValue("\"policy-1\"");
+            internal List<HttpStatusCode> Answers { get; } = new List<HttpStatusCode>();
+            internal PolicyServer(byte[] policy) { this.policy = policy; }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var response = request.Headers.IfNoneMatch.Contains(etag)
+                    ? new HttpResponseMessage(HttpStatusCode.NotModified)
+                    : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(policy) };
+                response.Headers.ETag = etag;
+                Answers.Add(response.StatusCode);
+                return Task.FromResult(response);
             }
         }
 
