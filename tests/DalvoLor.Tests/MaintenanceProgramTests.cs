@@ -267,10 +267,11 @@ namespace DalvoLor.Tests
         {
             var file = new ProductComponentFile { Path = path, SizeBytes = content.Length, Sha256 = Sha256(content) };
             if (objectsRoot == null) return file;
-            var packed = new MemoryStream();
-            using (var deflate = new DeflateStream(packed, CompressionMode.Compress, true)) deflate.Write(content, 0, content.Length);
-            var download = Sha256(packed.ToArray());
-            File.WriteAllBytes(Path.Combine(objectsRoot, download + ".ygyobj"), packed.ToArray());
+            var stream = new MemoryStream();
+            using (var deflate = new DeflateStream(stream, CompressionMode.Compress, true)) deflate.Write(content, 0, content.Length);
+            var packed = stream.ToArray();
+            var download = Sha256(packed);
+            File.WriteAllBytes(Path.Combine(objectsRoot, download + ".ygyobj"), packed);
             file.Objects.Add(new ContentObject
             {
                 Sha256 = file.Sha256, SizeBytes = content.Length, DownloadSha256 = download, DownloadSizeBytes = packed.Length,
