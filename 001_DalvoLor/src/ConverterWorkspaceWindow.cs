@@ -93,7 +93,7 @@ namespace DalvoLor
                 TraceLoad(embedded ? "embedded-navigation" : "external-navigation-blocked");
             };
             core.WebMessageReceived += OnMessage;
-            core.NavigationCompleted += delegate(object? _, CoreWebView2NavigationCompletedEventArgs args) { TraceLoad(args.IsSuccess ? "navigation-complete" : "navigation-failed-" + args.WebErrorStatus); if (!args.IsSuccess) ShowFailure(); };
+            core.NavigationCompleted += delegate(object? _, CoreWebView2NavigationCompletedEventArgs args) { TraceLoad(args.IsSuccess ? "navigation-complete" : "navigation-failed-" + args.WebErrorStatus); if (!args.IsSuccess && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) ShowFailure(); };
             core.ProcessFailed += delegate(object? _, CoreWebView2ProcessFailedEventArgs args) { TraceLoad("process-failed-" + args.ProcessFailedKind); ShowFailure(); };
             browser.NavigateToString(html); browserLifetime.Refresh(); }
             catch (Exception exception) { TraceLoad("initialize-failed-" + exception.GetType().Name + "-" + exception.HResult.ToString("X8")); ShowFailure(); }

@@ -146,7 +146,7 @@ namespace DalvoLor {
                     } catch (Exception error) { Trace.TraceWarning("Font window message: " + error.GetType().Name); }
                     finally { if (!closed) browserLifetime.Refresh(); }
                 };
-                core.NavigationCompleted += (_, args) => { if (!args.IsSuccess) ShowFailure(); };
+                core.NavigationCompleted += (_, args) => { if (!args.IsSuccess && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) ShowFailure(); };
                 core.ProcessFailed += (_, __) => ShowFailure();
                 Browser.NavigateToString(html);
                 browserLifetime.Refresh();

@@ -466,7 +466,7 @@ namespace DalvoLor
                 {
                     if (!ReferenceEquals(webView, productsWebView)) return;
                     TraceWorkspaceStartup(args.IsSuccess ? "navigation-complete" : "navigation-failed");
-                    if (!args.IsSuccess)
+                    if (!args.IsSuccess && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
                         ShowProductsWebFailure("页面加载失败：" + args.WebErrorStatus + "。请确认 Microsoft Edge WebView2 运行环境已安装。");
                 };
                 webView.CoreWebView2.ProcessFailed += (_, args) =>
