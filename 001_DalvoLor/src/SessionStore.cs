@@ -175,7 +175,7 @@ public sealed class SessionStore
     internal bool SaveOnlineSession(string token, Dictionary<string,object> credentials) {
         // Credentials are stored only when their accountId matches the snapshot account and the
         // token is still current.
-        lock(gate){ var snapshot=ReadSnapshot(); if(snapshot.Session.Token!=token || Load()!=token || !credentials.TryGetValue("accountId", out var accountId) || Convert.ToString(accountId)!=snapshot.Session.Account.Id) return false; snapshot.OnlineSession=credentials; WriteSnapshot(snapshot); return true; }
+        lock(gate){ var snapshot=ReadSnapshot(); if(snapshot.Session.Token!=token || Load()!=token || !credentials.TryGetValue("accountId", out var accountId) || Convert.ToString(accountId)!=snapshot.Session.Account?.Id) return false; snapshot.OnlineSession=credentials; WriteSnapshot(snapshot); return true; }
     }
     public SessionBrokerResponse? ReadProductAccess(string token, string key) { lock(gate){var s=ReadSnapshot(); return s.Session.Token==token&&s.ProductAccess is not null&&s.ProductAccess.TryGetValue(key,out var r)?r:null; } }
     /// <summary>
