@@ -441,6 +441,11 @@ public unsafe partial class CodeEmitter
     {
         private float floatValue;
 
+        public FloatValue(float value)
+        {
+            floatValue = value;
+        }
+
         public override byte ReadByte()
         {
             // Float-to-integer casts in this class are unchecked, so NaN and out-of-range values
