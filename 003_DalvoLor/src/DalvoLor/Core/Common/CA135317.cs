@@ -151,7 +151,8 @@ namespace DalvoLor.Core.Common
             right = CF83591A.cvp().F9352111();
             left = masked.F9352111();
             EAB56084 result = new ch((int)(right + left));
-            CF83591A.C7A5B20E(-1, result);
+            index = zd.C1379F3E();
+            CF83591A.C7A5B20E(index, result);
         }
     }
 }
