@@ -77,8 +77,8 @@ namespace DalvoLor.Core.Flow.Node
                     }
                 }
 
-                // Any name containing "rar" anywhere takes this branch, e.g. "library.zip".
-                if (unpackConfigParameter.UnpackZipFileName.Contains("rar"))        //rar压缩包
+                // Only names ending in ".rar" take this branch; "library.zip" goes to the zip branch.
+                if (unpackConfigParameter.UnpackZipFileName.EndsWith(".rar", StringComparison.OrdinalIgnoreCase))        //rar压缩包
                 {
                     var dllPath = @"C:\Program Files\WinRAR\WinRAR.exe";
                     // A non-empty result from GetZipFileNameCase is used as the path; an empty one
