@@ -91,9 +91,13 @@ namespace DalvoLor.Core.Flow.Node
 
                 ExceptionWhenCancel();
 
-                // Retries until SeewoClean returns true. Failing all 20 tries does not stop the
-                // node.
-                Run(() => { return adb.SeewoClean(); }, 20, 2);
+                // Retries until SeewoClean returns true. Failing all 20 tries stops the node with
+                // a failure.
+                if (!Run(() => { return adb.SeewoClean(); }, 20, 2))
+                {
+                    Output(false, "清理失败");
+                    return;
+                }
 
 
                 ExceptionWhenCancel();
