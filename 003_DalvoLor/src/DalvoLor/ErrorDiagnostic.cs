@@ -129,6 +129,7 @@ namespace DalvoLor
                     operation = Clean(operation, 256),
                     stage = Clean(stage, 256),
                     cause = Clean(cause, 2048),
+                    userDetail = Clean(userDetail, 500),
                     nativeCode = Clean(nativeCode, 256),
                     action = Clean(action, 512),
                     stack = Clean(stack, 4096),
