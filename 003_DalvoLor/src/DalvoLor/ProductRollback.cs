@@ -312,6 +312,7 @@ namespace DalvoLor
                     // undone.
                     previous.PreviousVersionDirectory = state.ActiveVersionDirectory;
                     previous.PreviousInstallationRoot = state.InstallationRoot;
+                    previous.RollbackState = Snapshot(state);
                     // Updates stay paused so the rolled-back version is not replaced straight
                     // away.
                     previous.AutomaticUpdatesPaused = true;
