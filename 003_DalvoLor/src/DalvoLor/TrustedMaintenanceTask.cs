@@ -43,7 +43,7 @@ namespace DalvoLor
     }
    }
   }
-  static bool InteractiveTokenAccepted(int elevationType, bool administrator) { return administrator && elevationType == 3 || !administrator && elevationType == 2; }
+  static bool InteractiveTokenAccepted(int elevationType, bool administrator) { return administrator && elevationType == 2 || !administrator && elevationType == 3; }
   public static void EnterProtectedUserContext(string programRoot)
   {
    // The caller must be an administrator, and the given root must be both the current user's
@@ -99,7 +99,7 @@ namespace DalvoLor
   }
   static bool TaskAccepted(string executable, string arguments, string sid, int triggers, int actions, int logon, int runLevel)
   {
-   return string.Equals(executable, Root, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(arguments) && sid.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase) && triggers == 0 && actions == 1 && logon == 3 && runLevel == 1;
+   return string.Equals(executable, Path.Combine(Root, "DalvoLorMaintenance.exe"), StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(arguments) && sid.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase) && triggers == 0 && actions == 1 && logon == 3 && runLevel == 1;
   }
  }
 }
