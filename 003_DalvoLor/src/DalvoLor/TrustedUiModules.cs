@@ -56,8 +56,8 @@ namespace DalvoLor {
    // inside Activate and channel migration is allowed. A new activation must always match the
    // current channel.
    byte[] b=Read(Pointer,1024*1024);var a=VerifyActivation(b,!requireCurrentHost&&allowSignedChannelMigration);
-   // The pointer bytes must hash to the journal's active entry with nothing pending, or to its
-   // pending entry. Any other signed pointer counts as replayed.
+   // The pointer bytes must hash to the journal's active entry, or to its pending entry. Any
+   // other signed pointer counts as replayed.
    var state=ReadState();if(state==null)throw new InvalidDataException("UI 模块防重放记录缺失。");if(!PointerAccepted(state,a,Hash(b)))throw new InvalidDataException("UI 模块活动指针已回放或与提交记录不符。");
    using(VerifyModule(Safe(Root,"slots/"+Digest(a.activeManifestSha256)),a.activeManifestSha256,requireCurrentHost))return a;
   }
@@ -207,7 +207,7 @@ namespace DalvoLor {
   }
   static bool PointerAccepted(Journal state,Activation active,string hash)
   {
-   bool current=state.activeSequence==active.sequence&&state.activeActivationSha256==hash&&state.pendingSequence==0;
+   bool current=state.activeSequence==active.sequence&&state.activeActivationSha256==hash;
    bool committing=state.pendingSequence==active.sequence&&state.pendingActivationSha256==hash;
    return current||committing;
   }
