@@ -97,7 +97,10 @@ namespace DalvoLor
             // The default folder under Program Files is always scanned, even when no
             // InstallLocation was registered; the set ignores case, so a registered path that
             // differs only in case is scanned once.
-            roots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet"));
+            var programFiles = string.Equals(architecture, "x86", StringComparison.OrdinalIgnoreCase)
+                ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
+                : (Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+            roots.Add(Path.Combine(programFiles, "dotnet"));
             foreach (var root in roots)
             {
                 var sharedRoot = Path.Combine(root, "shared", frameworkName);
