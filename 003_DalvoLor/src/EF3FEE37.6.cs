@@ -393,9 +393,9 @@ public partial class EF3FEE37
         // Values at or above 2^63 (9223372036854775808) are shifted down by 2^63, converted, and
         // then shifted back up. This keeps the upper half of the ulong range.
         L1:
-        if (!((double)converted < 9.223372036854776E+18))
+        if (!(number < 9.223372036854776E+18))
         {
-            converted = (ulong)((long)converted - 9.223372036854776E+18) + 9223372036854775808ul;
+            converted = (ulong)(long)(number - 9.223372036854776E+18) + 9223372036854775808ul;
         }
 
         if (-505 * (state ^ 178538147) == 0)
