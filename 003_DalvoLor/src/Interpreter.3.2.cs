@@ -50,6 +50,8 @@ public partial class Interpreter
                     return *(float*)address;
                 case TypeCode.Double:
                     return *(double*)address;
+                case TypeCode.Boolean:
+                    return *(byte*)address != 0;
                 default:
                     // Only structs can be copied out of raw memory. The result is a copy, so
                     // changing it does not write back.
