@@ -675,9 +675,9 @@ namespace DalvoLor
                     productUpgradeConfirmation = null;
                     ProductViewState confirmedProduct;
                     if (MessageString(message, "actionId") == "confirm-product-platform-upgrade" && confirmation != null &&
-                        confirmation.Value.Item3 == (session?.Token ?? "") &&
-                        confirmation.Value.Item4 == catalogChannel && productStates.TryGetValue(confirmation.Value.Item1, out confirmedProduct))
-                        await ExecuteProductActionAsync(confirmedProduct, "", false, confirmation.Value.Item2, false, true);
+                        confirmation.Value.BaseSession == (session?.Token ?? "") &&
+                        confirmation.Value.CatalogChannel == catalogChannel && productStates.TryGetValue(confirmation.Value.ProductKey, out confirmedProduct))
+                        await ExecuteProductActionAsync(confirmedProduct, "", false, confirmation.Value.Repair, false, true);
                     else OpenPrerequisiteHelp(MessageString(message, "actionId"));
                     break;
                 default:

@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                     if (pending is { } upgrade
                         && upgrade.BaseSession == (session?.Token ?? "") && upgrade.CatalogChannel == catalogChannel
                         && productStates.TryGetValue(upgrade.ProductKey, out var upgradeState))
-                        await ExecuteProductActionAsync(upgradeState, "", false, upgrade.ForceClose, false, true);
+                        await ExecuteProductActionAsync(upgradeState, "", false, upgrade.Repair, false, true);
                 }
                 else OpenPrerequisiteHelp(actionId);
             }

@@ -95,7 +95,7 @@ namespace DalvoLor
         private PlatformUpdateRelease availablePlatformUpdate;
         private PreparedPlatformUpdate preparedPlatformUpdate;
         private bool resumingProductUpgrade;
-        private (string ProductKey, bool ForceClose, string BaseSession, string CatalogChannel)? productUpgradeConfirmation;
+        private (string ProductKey, bool Repair, string BaseSession, string CatalogChannel)? productUpgradeConfirmation;
         private CancellationTokenSource automaticPlatformDownload;
         private DateTime lastInstallationCacheCleanupUtc;
         private bool idleMaintenanceRunning;
