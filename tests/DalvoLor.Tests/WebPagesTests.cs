@@ -33,7 +33,7 @@ namespace DalvoLor.Tests
             using (var reader = new StreamReader(Resource(name), new UTF8Encoding(false, true))) return reader.ReadToEnd();
         }
 
-        // Actions of ProductsWebMessageReceived (MainWindow.5.xaml.cs).
+        // Actions of ProductsWebMessageReceived (MainWindow.ProductsWebMessages.cs).
         private static readonly string[] MainActions =
         {
             "user-activity", "ready", "workspace-painted", "set-theme", "organizer-command", "set-preference", "set-product-order",

@@ -1,6 +1,6 @@
 // From another version of the platform window (main search, help centre, marketing, premium
 // activation): nothing calls it and it needs members that no part holds. Kept unchanged, out of
-// the build; MainWindow.5.xaml.cs holds the ProductsWebMessageReceived that the build uses.
+// the build; MainWindow.ProductsWebMessages.cs holds the ProductsWebMessageReceived that the build uses.
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System;
