@@ -1,5 +1,5 @@
 // Stays out of the build (excluded in DalvoLor.Core.csproj). LegacyUserMigrationBridge.SelectExactInstaller,
-// moved unchanged from Legacy_Migration.cs: it is from another version, nothing calls it, and it needs
+// moved unchanged from LegacyUserMigration.cs: it is from another version, nothing calls it, and it needs
 // members this version lacks (ReleasePackageServices.SelectExactPayload and its payload/asset shape,
 // PlatformUpdatePolicy.MaximumElevatedInstallerBytes, PlatformLaunchRouting.IsReservedArtifact and
 // ActivationArtifactPrefix, MatchesRecordedInstaller).
