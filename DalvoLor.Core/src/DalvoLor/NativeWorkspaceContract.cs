@@ -32,11 +32,11 @@ namespace DalvoLor
         {
             // The same cap is given to the serializer below. RecursionLimit 8 limits nesting
             // depth, which the organizer patch needs to reach sources.<name>.<setting>.
-            if (string.IsNullOrEmpty(body) || body.Length > 131072)
+            if (string.IsNullOrEmpty(body) || body.Length > NativeOrganizerContract.MaximumBodyCharacters)
             {
                 throw new InvalidDataException("操作参数长度无效。");
             }
-            var serializer = new JavaScriptSerializer { MaxJsonLength = 131072, RecursionLimit = 8 };
+            var serializer = new JavaScriptSerializer { MaxJsonLength = NativeOrganizerContract.MaximumBodyCharacters, RecursionLimit = 8 };
             var value = serializer.Deserialize<Dictionary<string, object>>(body);
             Func<string, string> text = key => value != null && value.TryGetValue(key, out object item) && item is string result ? result : "";
             // More than 20 top-level keys is refused no matter which action is named.
