@@ -326,7 +326,7 @@ public sealed class FeedbackService : IDisposable {
             for (string current = path; !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current)) if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) { status = "path_rejected"; return ""; }
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
                 if (stream.Length == 0) { status = "empty"; return ""; }
-                bool truncated = (long)stream.Length > limit;
+                bool truncated = stream.Length > limit;
                 // Seeks to exactly limit bytes before the end, so at most limit bytes are read.
                 // The cut can land inside a multi-byte UTF-8 character, and the partial-line trim
                 // below discards that fragment.

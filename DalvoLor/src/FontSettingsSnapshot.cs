@@ -102,12 +102,12 @@ namespace DalvoLor
             var ids=new HashSet<string>(StringComparer.Ordinal);
             foreach(var item in Array(data["categories"]))
             {
-                var value2=Object(item);Fields(value2,"id","name");
-                var id=Id(value2["id"],true);
+                var entry=Object(item);Fields(entry,"id","name");
+                var id=Id(entry["id"],true);
                 // The duplicate check runs before the count check, so the 257th distinct category
                 // fails.
                 if(!ids.Add(id)||ids.Count>256)throw new InvalidDataException("字体分类重复或超过 256 个。");
-                categories.Add(new Dictionary<string,object>{{"id",id},{"name",Text(value2["name"],64)}});
+                categories.Add(new Dictionary<string,object>{{"id",id},{"name",Text(entry["name"],64)}});
             }
             var rawAssignments=Object(data["assignments"]);
             if(rawAssignments.Count>10000)throw new InvalidDataException("字体归属超过 10000 项。");

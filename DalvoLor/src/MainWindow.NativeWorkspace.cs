@@ -43,10 +43,10 @@ namespace DalvoLor
                     // 10000 entries; with 9990 queued and 30 new paths, only 10 are accepted and
                     // the limit note is added to the message.
                     var accepted = paired.Where(f => !known.Contains((string)f["path"]))
-                        .Take(10000 - converterFiles.Count).ToList();
+                        .Take(NativeConverterModel.MaximumFiles - converterFiles.Count).ToList();
                     converterFiles.AddRange(accepted);
                     converterMessage = string.Format(CultureInfo.CurrentCulture, "已加入 {0} 个 CDR 文件", accepted.Count)
-                        + (converterFiles.Count == 10000 ? "，队列上限 10000 个，请分批转换。" : "。");
+                        + (converterFiles.Count == NativeConverterModel.MaximumFiles ? "，队列上限 10000 个，请分批转换。" : "。");
                     return;
                 }
                 var installed = new PlatformStateStore(null).Read("cdr-version-converter")
@@ -85,7 +85,7 @@ namespace DalvoLor
                     // reported in its status call; a ticket signed for another key fails here
                     // rather than inside the native core.
                     if (!access.Ok || access.Ticket.Length == 0
-                        || !((Dictionary<string, object>)access.Payload).TryGetValue(
+                        || !access.Payload.TryGetValue(
                             "ticketKeyId", out object ticketKey)
                         || !object.Equals(ticketKey, status["authorizationKeyId"]))
                         throw new UnauthorizedAccessException(
@@ -328,8 +328,7 @@ namespace DalvoLor
                     {
                         // State is set only when no window is open, so a repeated open from the
                         // same client returns the existing window id.
-                        var nextTargets = new FontTargetTracker();
-                        nativeFontTargets = nextTargets;
+                        nativeFontTargets = new FontTargetTracker();
                         nativeFontCancellation = new CancellationTokenSource();
                         nativeFontOwner = owner;
                         nativeFontAccount = account;
@@ -351,7 +350,7 @@ namespace DalvoLor
                 int sequence = (int)message["sequence"];
                 if (operation == "read")
                     return new SessionBrokerResponse { Ok = true, Status = "result",
-                        Payload = (Dictionary<string, object>)nativeFontResults.Read(account, window, sequence, (int)message["offset"]) };
+                        Payload = nativeFontResults.Read(account, window, sequence, (int)message["offset"]) };
                 if (operation == "release")
                 {
                     nativeFontResults.Release(account, window, sequence);
@@ -416,7 +415,7 @@ namespace DalvoLor
                     // A null preference state is reported as migration-required rather than as an
                     // error.
                     Dictionary<string, object> state = operation == "preferences.read"
-                        ? (Dictionary<string, object>)nativeFontPreferences.Read()
+                        ? nativeFontPreferences.Read()
                         : SaveFontPreferences((Dictionary<string, object>)body["preferences"], (int)body["expectedRevision"], false);
                     result = new
                     {

@@ -507,7 +507,7 @@ namespace DalvoLor
                 {
                     type = "partner-state",
                     accountId = accountId,
-                    partner = (Dictionary<string, object>)result.Payload,
+                    partner = result.Payload,
                     notice = operation == "join"
                         ? "已开通合伙人身份，请设置联系信息。"
                         : operation == "contact" ? "联系信息已保存。" : "",

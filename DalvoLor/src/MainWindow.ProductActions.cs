@@ -268,8 +268,7 @@ namespace DalvoLor
             // calls back with an id.
             if (string.Equals(state.Product.LifecycleAdapter, "coreldraw-addon-v1", StringComparison.OrdinalIgnoreCase) &&
                 string.IsNullOrWhiteSpace(corelDrawTargetId)) { SendCorelDrawTargets(state, repair); return; }
-            Guid usageOperationId = Guid.NewGuid();
-            string usageOperation = usageOperationId.ToString("N");
+            string usageOperation = Guid.NewGuid().ToString("N");
             string usageAction = repair ? "repair" : state.InstallState.IsInstalled ? "update" : "install";
             string usageOutcome = "unknown";
             Stopwatch usageStarted = Stopwatch.StartNew();
@@ -382,13 +381,13 @@ namespace DalvoLor
             {
                 usageOutcome = "failure";
                 string title = repair ? "修复未完成" : "安装未完成";
-                string save = repair ? "修复" : "安装";
-                ErrorDiagnostic diagnostic = ErrorDiagnostic.From(exception, "INSTALL", save, "platform-lifecycle");
+                string operationName = repair ? "修复" : "安装";
+                ErrorDiagnostic diagnostic = ErrorDiagnostic.From(exception, "INSTALL", operationName, "platform-lifecycle");
                 string path = InstallationFailureLogExporter.SaveToDesktop(state.Product.ProductKey, AppVersion, diagnostic);
                 string bundle = diagnostic?.ToString() + InstallationFailureLogExporter.Notice(path);
                 bool submit = FailureReportConsentDialog.Ask(this, state.Product.Name, bundle);
                 // A report is sent only with consent. An empty id is shown as a failed send.
-                string reportID = submit ? await feedbackService.SubmitAutomaticFailureAsync(state.Product, save, exception, lifetime.Token) : "";
+                string reportID = submit ? await feedbackService.SubmitAutomaticFailureAsync(state.Product, operationName, exception, lifetime.Token) : "";
                 string reportNotice = submit
                     ? (reportID.Length == 0 ? "\n错误报告发送失败。" : "\n错误报告已发送，反馈编号：" + reportID)
                     : "\n已选择不发送错误报告。";

@@ -316,9 +316,9 @@ namespace DalvoLor
                 // Checked after the awaits because the user may have signed out or switched
                 // accounts while the reads ran.
                 if (session != requestSession) return;
-                RememberAccountInviteCode(requestSession, (Dictionary<string, object>)entitlement.Payload);
-                var payload = (Dictionary<string, object>)entitlement.Payload ?? new Dictionary<string, object>();
-                var balancePayload = (Dictionary<string, object>)balance.Payload ?? new Dictionary<string, object>();
+                RememberAccountInviteCode(requestSession, entitlement.Payload);
+                var payload = entitlement.Payload ?? new Dictionary<string, object>();
+                var balancePayload = balance.Payload ?? new Dictionary<string, object>();
                 if (session != requestSession) return;
                 var serializer = webSerializer;
                 var accountName = CurrentAccountName();
@@ -385,7 +385,7 @@ namespace DalvoLor
                 var response = await accountApi.ProductApiRequestAsync(owner.Token, "GET", path, "", lifetime.Token);
                 // A result that arrives after the session changed is dropped as null, like a
                 // failure.
-                return session == owner ? response.Payload as Dictionary<string, object> : null;
+                return session == owner ? response.Payload : null;
             } catch (Exception ex) {
                 ErrorDiagnostic.From(ex, "AUTH", "account-supplement", "request");
                 return null;
@@ -405,7 +405,7 @@ namespace DalvoLor
                     if (session == owner) PostWorkspaceJson(webSerializer.Serialize(new {
                         type = "partner-contact",
                         identity = FirstNonEmpty(new[] { owner.Account.Username, owner.Account.Phone, owner.Account.Id }),
-                        contact = DictionaryValue((Dictionary<string, object>)response.Payload ?? new Dictionary<string, object>(), "contact") }));
+                        contact = DictionaryValue(response.Payload ?? new Dictionary<string, object>(), "contact") }));
                 }
             } catch (Exception) { if (session == owner) PostWorkspaceJson(webSerializer.Serialize(new {
                 type = "partner-contact",
@@ -438,7 +438,7 @@ namespace DalvoLor
                     owner.Token, "POST", "account/membership/renew", body, lifetime.Token);
                 if (session != owner) return;
                 PostWorkspaceJson(webSerializer.Serialize(new { type = "membership-purchase", success = true,
-                    requestId, membership = (Dictionary<string, object>)response.Payload }));
+                    requestId, membership = response.Payload }));
                 await SendAccountCenterAsync("会员购买成功，权益已更新。", false);
             } catch (Exception ex) {
                 // Failures for an account that is no longer signed in are not shown to the next
@@ -593,7 +593,7 @@ namespace DalvoLor
         {
             // Activities are public, so the request is sent without a token.
             try { var response = await accountApi.ProductApiRequestAsync("", "GET", "app/activities", "", lifetime.Token);
-                if (WorkspaceClientReady) PostWorkspaceJson(webSerializer.Serialize(new { type = "activities", payload = (Dictionary<string, object>)response.Payload })); }
+                if (WorkspaceClientReady) PostWorkspaceJson(webSerializer.Serialize(new { type = "activities", payload = response.Payload })); }
             catch (Exception) { if (WorkspaceClientReady) PostWorkspaceJson(webSerializer.Serialize(new { type = "activities", error = true })); }
         }
 

@@ -386,24 +386,24 @@ namespace DalvoLor
                         }
                         : new Dictionary<string, object> { ["hostId"] = hostId };
                 }
-                Dictionary<string, object> message2 = await fontCore.RequestAsync(
+                Dictionary<string, object> coreReply = await fontCore.RequestAsync(
                     current, access, method, parameters, request.Token);
                 AssertFontSession(owner, epoch, request.Token);
-                usageOutcome = Equals(message2["ok"], true) ? "success" : "failure";
+                usageOutcome = Equals(coreReply["ok"], true) ? "success" : "failure";
                 if (method == "fonts.apply" && usageOutcome == "success")
                 {
                     // A successful apply counts as success for usage only when the core confirmed
                     // a readback; a write without readback is reported as "unknown".
-                    bool verified = message2.TryGetValue("result", out object verifiedValue)
+                    bool verified = coreReply.TryGetValue("result", out object verifiedValue)
                         && verifiedValue is Dictionary<string, object> applyMetadata
                         && applyMetadata.TryGetValue("readbackVerified", out object verifiedFlag)
                         && Equals(verifiedFlag, true);
                     usageOutcome = verified ? "success" : "unknown";
                 }
-                if (method == "fonts.list" && Equals(message2["ok"], true))
+                if (method == "fonts.list" && Equals(coreReply["ok"], true))
                 {
-                    RememberFontDiagnosticNames(message2["result"]);
-                    if (message2["result"] is Dictionary<string, object> list)
+                    RememberFontDiagnosticNames(coreReply["result"]);
+                    if (coreReply["result"] is Dictionary<string, object> list)
                     {
                         list["coreVersion"] = current.Version;
                         list["platformVersion"] = AppVersion;
@@ -412,11 +412,11 @@ namespace DalvoLor
                         _ = Task.Run(() => TryApplyStartupFontAsync(target, owner, epoch));
                     }
                 }
-                if (method == "fonts.apply") appliedResult = message2;
-                if (method == "fonts.selection") selectionResult = message2;
-                response = Equals(message2["ok"], true)
-                    ? new { type = "font-result", id, ok = true, result = message2["result"] }
-                    : new { type = "font-result", id, ok = false, error = message2["error"] };
+                if (method == "fonts.apply") appliedResult = coreReply;
+                if (method == "fonts.selection") selectionResult = coreReply;
+                response = Equals(coreReply["ok"], true)
+                    ? new { type = "font-result", id, ok = true, result = coreReply["result"] }
+                    : new { type = "font-result", id, ok = false, error = coreReply["error"] };
             }
             catch (Exception exception)
             {

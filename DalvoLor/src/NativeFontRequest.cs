@@ -57,7 +57,7 @@ namespace DalvoLor
                 throw new InvalidDataException("字体请求编号无效。");
             // Reads go in 524288-byte (512 KB) chunks; 33619968 is 64 such chunks plus 65536, so
             // the last valid offset is 63 × 524288 = 33030144.
-            if (operation == "read" && (!(value["offset"] is int offset) || offset < 0 || offset >= 33619968 || offset % 524288 != 0))
+            if (operation == "read" && (!(value["offset"] is int offset) || offset < 0 || offset >= NativeFontTransferStore.MaximumResultBytes || offset % NativeFontTransferStore.ChunkBytes != 0))
                 throw new InvalidDataException("字体分块位置无效。");
             if (operation == "execute")
             {

@@ -639,11 +639,11 @@ namespace DalvoLor
                 {
                     return null;
                 }
-                var dialog = Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(plain));
+                var snapshot = Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(plain));
                 // The cache is only used when the schema is 1, the stored helper version matches
                 // and the font list is non-empty.
-                return Equals(dialog["schemaVersion"], 1) && Equals(dialog["coreVersion"], version) &&
-                    dialog["result"] is Dictionary<string, object> result &&
+                return Equals(snapshot["schemaVersion"], 1) && Equals(snapshot["coreVersion"], version) &&
+                    snapshot["result"] is Dictionary<string, object> result &&
                     result["fonts"] is IList list && list.Count > 0
                     ? Serializer().Serialize(result)
                     : null;

@@ -189,13 +189,13 @@ public sealed class SessionStore
     private static bool SameOrExtendedAccess(SessionBrokerResponse? previous, SessionBrokerResponse current)
     {
         static System.Collections.Generic.Dictionary<string, object?> Claims(SessionBrokerResponse response) {
-            var text=Convert.ToString(((Dictionary<string,object>)((Dictionary<string,object>)response.Payload)["localAccess"])["ticket"])!;
+            var text=Convert.ToString(((Dictionary<string,object>)response.Payload["localAccess"])["ticket"])!;
             // Takes the second dot-separated ticket segment, converts base64url to base64 and pads
             // to a multiple of 4, e.g. length 10 becomes 12.
             var part=text.Split('.')[1].Replace('-','+').Replace('_','/'); part=part.PadRight((part.Length+3)/4*4,'=');
             return new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object?>>(Encoding.UTF8.GetString(Convert.FromBase64String(part)))!;
         }
-        if(previous is null)return ((Dictionary<string,object>)current.Payload).TryGetValue("localAccessStatus",out var status) && Equals(status,"ready");
+        if(previous is null)return current.Payload.TryGetValue("localAccessStatus",out var status) && Equals(status,"ready");
         try {
             var old=Claims(previous); var next=Claims(current);
             // A renewed ticket must preserve the subject and physical identity
