@@ -159,11 +159,10 @@ namespace DalvoLor
                 ? previous.Installations.FirstOrDefault(item => string.Equals(item.TargetDirectory, targetDirectory, StringComparison.OrdinalIgnoreCase))?.LegacyBackupDirectory ?? ""
                 : "";
             CopyDirectory(source, temp);
-            const string markerFileName = MarkerFileName;
             // The marker is written into the staged copy before the move, so the directory is
             // never live without it. IsOwned relies on this file to decide what may be deleted
             // later.
-            File.WriteAllText(System.IO.Path.Combine(temp, markerFileName), json.Serialize(new ManagedMarker { ProductKey = product.ProductKey, Version = product.Version, TargetId = target.Id, InstalledAt = DateTime.UtcNow.ToString("O"), PlatformChannel = PlatformRuntimeIdentity.Key, PlatformExecutable = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoLor.exe") }), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(System.IO.Path.Combine(temp, MarkerFileName), json.Serialize(new ManagedMarker { ProductKey = product.ProductKey, Version = product.Version, TargetId = target.Id, InstalledAt = DateTime.UtcNow.ToString("O"), PlatformChannel = PlatformRuntimeIdentity.Key, PlatformExecutable = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvoLor.exe") }), new System.Text.UTF8Encoding(false));
             try
             {
                 if (Directory.Exists(targetDirectory))

@@ -84,8 +84,7 @@ namespace DalvoLor
 				select (!Version.TryParse(item.Groups[1].Value, out var parsed)) ? ((Version)null) : parsed into version
 				where version != null && version < current
 				select version).OrderByDescending((Version version) => version).FirstOrDefault();
-			var array3 = array2;
-			foreach (var obj in array3)
+			foreach (var obj in array2)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 				// Installers for the current or a newer version are never deleted.
@@ -304,7 +303,7 @@ namespace DalvoLor
 			{
 				// Each volume must also keep 32 MiB free beyond the requested bytes, e.g. 100 MiB
 				// requested needs 132 MiB available.
-				long num = checked(item.Value + 33554432L);
+				long num = checked(item.Value + ReserveBytes);
 				long num2;
 				try
 				{
@@ -530,7 +529,7 @@ namespace DalvoLor
 				RejectReparse(path);
 				// Proofs must be between 1 byte and 32 MiB; an empty or oversized file is an
 				// error, not a fallback.
-				if (fileStream.Length <= 0 || fileStream.Length > 33554432)
+				if (fileStream.Length <= 0 || fileStream.Length > MaximumBytes)
 				{
 					throw new InvalidDataException("安装发布证明大小无效，请修复软件。");
 				}
@@ -550,7 +549,7 @@ namespace DalvoLor
 
 		private static SoftwareProduct Verify(string envelope, CatalogSource trust, PlatformProductState installed)
 		{
-			if (string.IsNullOrEmpty(envelope) || Encoding.UTF8.GetByteCount(envelope) > 33554432)
+			if (string.IsNullOrEmpty(envelope) || Encoding.UTF8.GetByteCount(envelope) > MaximumBytes)
 			{
 				throw new InvalidDataException("软件发布证明大小无效，请修复软件。");
 			}

@@ -135,7 +135,7 @@ namespace DalvoLor
         /// <summary>
         /// Accepts only roots shaped as ...\DalvoLor\Platform or
         /// ...\DalvoLor\Platform.LocalVerification; font data sits beside the DalvoLor folder, e.g.
-        /// C:\Users\a\AppData\Roaming\com.dalvolor.font-manager.local.
+        /// C:\Users\a\AppData\Local\com.dalvolor.font-manager.local.
         /// </summary>
         internal static string FontDataRootFromPlatformRoot(string verifiedPlatformRoot)
         {
@@ -202,17 +202,17 @@ namespace DalvoLor
                     bool sameUser = identity.User != null && identity.User.Equals(current.User);
                     string resolved;
                     // For the same Windows user the local root applies directly; otherwise the
-                    // caller's roaming data folder is resolved from its token.
+                    // caller's local application data folder is resolved from its token.
                     if (sameUser)
                     {
                         resolved = PlatformLocations.LocalPlatformRoot;
                     }
                     else
                     {
-                        Guid roaming = new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091");
+                        Guid localAppData = new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091");
                         IntPtr rawPath;
                         int result = SHGetKnownFolderPath(
-                            ref roaming, 0x00004000, token, out rawPath);
+                            ref localAppData, 0x00004000, token, out rawPath);
                         try
                         {
                             // The returned buffer is freed in finally even when the call fails,

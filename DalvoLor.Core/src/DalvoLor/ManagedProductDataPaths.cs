@@ -58,7 +58,7 @@ namespace DalvoLor
             RequireNoReparse(managedRoot);
             if (!Directory.Exists(managedRoot))
             {
-                // B825 intentionally leaves the previous tool's private data
+                // The earlier migration intentionally leaves the previous tool's private data
                 // in place. Once this hidden migration is complete, the
                 // generic platform cleanup may run naturally, including while
                 // the production tool is open. After proving that completion

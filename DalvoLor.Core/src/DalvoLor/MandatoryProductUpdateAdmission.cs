@@ -37,7 +37,7 @@ namespace DalvoLor
             var channel = CatalogChannels.Require(installed.Channel);
             try
             {
-                // This private local source is admitted by the batch 178
+                // This private local source is admitted by the
                 // installer; its data never becomes release authority and
                 // cannot select an alternate trust or fetch route.
                 var sourcePath = Path.Combine(Path.GetFullPath(baseDirectory), "catalog-source.json");

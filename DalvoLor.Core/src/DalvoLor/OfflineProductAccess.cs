@@ -181,7 +181,7 @@ namespace DalvoLor
                 var runtime = store.Read(selectedId);
                 var weights = store.Read(WeightsPackId);
                 var split = runtime != null || weights != null;
-                var selectedId2 = split ? selectedId : PackId;
+                var verifiedPackId = split ? selectedId : PackId;
                 var state = split ? runtime : store.Read(PackId);
                 // Split mode means either the runtime pack or the weights pack is present. In that
                 // mode both are required, and the single combined PackId is never used as a
@@ -207,7 +207,7 @@ namespace DalvoLor
                     {
                         timedOut = true; verificationCancellation?.Cancel();
                         status = new Dictionary<string, object> { ["runtimeReady"] = false, ["busy"] = false, ["progress"] = 0, ["errorCode"] = "MODEL_VERIFY_TIMEOUT", ["message"] = "模型校验超时，已停止等待。请检查模型所在磁盘是否可读取，然后重新检测；无需删除照片或模板。" };
-                        PlatformDiagnosticLog.WriteUser("photo-model-verification-timeout", "verify", "photo-model", selectedId2);
+                        PlatformDiagnosticLog.WriteUser("photo-model-verification-timeout", "verify", "photo-model", verifiedPackId);
                     }
                     return new Dictionary<string, object>(status);
                 }
@@ -229,7 +229,7 @@ namespace DalvoLor
                     try
                     {
                         // The scans run without holding gate; progress callbacks take it briefly.
-                        var verified = store.ReadVerified(selectedId2, trust, percent => { lock (gate) { if (generation == currentGeneration && !timedOut) { lastActivity = verificationClock.ElapsedMilliseconds; status["progress"] = split ? percent / 2 : percent; } } }, cancellation);
+                        var verified = store.ReadVerified(verifiedPackId, trust, percent => { lock (gate) { if (generation == currentGeneration && !timedOut) { lastActivity = verificationClock.ElapsedMilliseconds; status["progress"] = split ? percent / 2 : percent; } } }, cancellation);
                         if (verified == null || verified.Abi != Abi) throw new InvalidDataException("模型包协议不兼容，请安装对应版本。");
                         var verifiedWeights = split ? store.ReadVerified(WeightsPackId, trust, percent => { lock (gate) { if (generation == currentGeneration && !timedOut) { lastActivity = verificationClock.ElapsedMilliseconds; status["progress"] = 50 + percent / 2; } } }, cancellation) : null;
                         if (split && (verifiedWeights == null || verifiedWeights.Abi != WeightsAbi)) throw new InvalidDataException("模型权重协议不兼容。");
@@ -251,12 +251,12 @@ namespace DalvoLor
                             // set, or a timeout, means this result is stale and must not overwrite
                             // the current status.
                             if (generation != currentGeneration || timedOut) return;
-                            status = new Dictionary<string, object> { ["runtimeReady"] = true, ["busy"] = false, ["progress"] = 100, ["message"] = "HR 专用模型包已就绪，CPU 本地处理", ["workerExecutable"] = worker, ["modelRoot"] = modelRoot, ["packId"] = selectedId2, ["version"] = verified.Version, ["modelIdentity"] = verifiedWeights?.ManifestSha256 ?? verified.ManifestSha256, ["runtimeIdentity"] = verified.ManifestSha256, ["directmlRoot"] = graphicsRoot, ["directmlIdentity"] = graphicsIdentity, ["splitPackages"] = split };
+                            status = new Dictionary<string, object> { ["runtimeReady"] = true, ["busy"] = false, ["progress"] = 100, ["message"] = "HR 专用模型包已就绪，CPU 本地处理", ["workerExecutable"] = worker, ["modelRoot"] = modelRoot, ["packId"] = verifiedPackId, ["version"] = verified.Version, ["modelIdentity"] = verifiedWeights?.ManifestSha256 ?? verified.ManifestSha256, ["runtimeIdentity"] = verified.ManifestSha256, ["directmlRoot"] = graphicsRoot, ["directmlIdentity"] = graphicsIdentity, ["splitPackages"] = split };
                         }
                     }
                     catch (Exception exception)
                     {
-                        PlatformDiagnosticLog.WriteUser("photo-model-verification-failed", "verify", "photo-model", selectedId2, exception);
+                        PlatformDiagnosticLog.WriteUser("photo-model-verification-failed", "verify", "photo-model", verifiedPackId, exception);
                         lock (gate)
                         {
                             if (generation != currentGeneration || timedOut) return;

@@ -208,7 +208,7 @@ namespace DalvoLor
                 bool qqEnabled = false, qqCurrent = qqCiphertext.Length == 0;
                 if (qqCiphertext.Length != 0)
                 {
-                    byte[] protectedBytes = null;
+                    byte[] plainBytes = null;
                     try
                     {
                         if (qqCiphertext.Length > 65534 || qqCiphertext.Length % 2 != 0) throw new InvalidDataException();
@@ -217,9 +217,9 @@ namespace DalvoLor
                         // yields 32 bytes; the length cap of 65534 and the even-length check above
                         // keep this loop within the string.
                         for (int index = 0; index < raw.Length; index += 1) raw[index] = Convert.ToByte(qqCiphertext.Substring(index * 2, 2), 16);
-                        protectedBytes = ProtectedData.Unprotect(raw, null, DataProtectionScope.CurrentUser);
-                        if (protectedBytes.Length > 16000) throw new InvalidDataException();
-                        var parsed = Json().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(protectedBytes));
+                        plainBytes = ProtectedData.Unprotect(raw, null, DataProtectionScope.CurrentUser);
+                        if (plainBytes.Length > 16000) throw new InvalidDataException();
+                        var parsed = Json().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(plainBytes));
                         if (parsed == null || !parsed.ContainsKey("schemaVersion") || !Equals(parsed["schemaVersion"],1) || !parsed.ContainsKey("settings") || !(parsed["settings"] is Dictionary<string,object> savedQq)) throw new InvalidDataException();
                         // The saved QQ block must carry exactly the default QQ keys, with string
                         // values for the two filters and bool values for everything else; any
@@ -246,7 +246,7 @@ namespace DalvoLor
                     catch (IOException) { }
                     catch (FormatException) { }
                     catch (OverflowException) { }
-                    finally { if (protectedBytes != null) Array.Clear(protectedBytes, 0, protectedBytes.Length); }
+                    finally { if (plainBytes != null) Array.Clear(plainBytes, 0, plainBytes.Length); }
                 }
                 // An explicit legacy "enabled" key decides WeChat; without it, WeChat is on only
                 // when no source selection exists but some other receive or terms key was written.

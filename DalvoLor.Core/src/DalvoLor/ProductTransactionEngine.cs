@@ -704,8 +704,7 @@ namespace DalvoLor
         {
             if (!string.IsNullOrWhiteSpace(state.InstallationRoot))
                 return Path.GetFullPath(state.InstallationRoot);
-            var productRoot = Path.GetFullPath(state.ActiveVersionDirectory);
-            var installationRoot = new DirectoryInfo(productRoot).Parent?.Parent?.Parent?.FullName;
+            var installationRoot = new DirectoryInfo(Path.GetFullPath(state.ActiveVersionDirectory)).Parent?.Parent?.Parent?.FullName;
             if (installationRoot == null) throw new InvalidDataException("产品安装根缺失。");
             return installationRoot;
         }
@@ -961,8 +960,8 @@ namespace DalvoLor
                     && state.ProductKey != "photo-layout-tool-beta")
                 || !Version.TryParse(state.Version, out current)
                 || current < firstMachineAwareVersion) return false;
-            var productRoot = StateInstallationRoot(state);
-            ValidateOwnedVersion(state.ProductKey, state.ActiveVersionDirectory, productRoot);
+            var installationRoot = StateInstallationRoot(state);
+            ValidateOwnedVersion(state.ProductKey, state.ActiveVersionDirectory, installationRoot);
             var existing = ProductVersionCleanup.Snapshot(Path.GetDirectoryName(state.ActiveVersionDirectory));
             if (!string.IsNullOrWhiteSpace(state.PreviousVersionDirectory))
             {
@@ -980,8 +979,8 @@ namespace DalvoLor
                 // which is below 3.5.41 and so is queued.
                 var versionToken = Path.GetFileName(directory).Split('-')[0];
                 if (!Version.TryParse(versionToken, out historical) || historical >= firstMachineAwareVersion) continue;
-                ValidateOwnedVersion(state.ProductKey, directory, productRoot);
-                state.DeferredVersionCleanup[directory] = productRoot;
+                ValidateOwnedVersion(state.ProductKey, directory, installationRoot);
+                state.DeferredVersionCleanup[directory] = installationRoot;
                 changed = true;
             }
             return changed;
