@@ -101,10 +101,10 @@
   }
 
   function productCard(product, render) {
-    var key = { productKey: product.key };
+    var payload = { productKey: product.key };
     var buttons = Y.el('div', { className: 'row' });
     function add(label, action, primary, confirmText) {
-      var button = Y.actionButton(label, action, key, primary);
+      var button = Y.actionButton(label, action, payload, primary);
       if (confirmText) button.setAttribute('data-confirm', confirmText);
       if (render.busy) button.disabled = true;
       buttons.appendChild(button);

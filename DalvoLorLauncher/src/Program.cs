@@ -48,13 +48,13 @@ internal static class Program
                     return 0;
                 }
             }
-            var requiredUpdateAdmission = MandatoryProductUpdateAdmission.ReadRequiredVersion(AppDomain.CurrentDomain.BaseDirectory, state, typeof(MandatoryProductUpdateAdmission).Assembly.GetName().Version?.ToString() ?? "0.0.0");
-            if (requiredUpdateAdmission.Length>0) {
+            var requiredVersion = MandatoryProductUpdateAdmission.ReadRequiredVersion(AppDomain.CurrentDomain.BaseDirectory, state, typeof(MandatoryProductUpdateAdmission).Assembly.GetName().Version?.ToString() ?? "0.0.0");
+            if (requiredVersion.Length>0) {
                 // A background launch never opens the platform to ask for an update. It only
                 // records why it stopped.
                 if(deferIfCloudLoginRequired){LogStartup(productKey,"background-deferred-required-update",startupWatch.ElapsedMilliseconds); return 0;}
                 OpenPlatform();
-                throw new InvalidOperationException($"当前版本 {state.Version} 已停止使用，必须先更新到 {requiredUpdateAdmission} 或更高版本。印广云已打开，请完成更新后重试。");
+                throw new InvalidOperationException($"当前版本 {state.Version} 已停止使用，必须先更新到 {requiredVersion} 或更高版本。印广云已打开，请完成更新后重试。");
             }
             // One launch request at a time per product. A second click while cloud checking,
             // a broker preparation, or process creation is still running is deliberately ignored.

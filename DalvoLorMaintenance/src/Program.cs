@@ -262,8 +262,7 @@ namespace DalvoLor.Maintenance
                         if (component.ArchiveType == "content-v1") continue;
                         // The cache file is named after the lowercase SHA-256, so one verified
                         // archive is shared by every component with the same hash.
-                        var cacheKey = component.Sha256.ToLowerInvariant();
-                        var path = Path.Combine(downloadsRoot, cacheKey + ".ygypkg");
+                        var path = Path.Combine(downloadsRoot, component.Sha256.ToLowerInvariant() + ".ygypkg");
                         // A component already verified in the current installed state is reused
                         // and not added to archives, so it need not exist in the download cache.
                         if (VerifiedComponentReuse.Find(component,
@@ -583,8 +582,8 @@ namespace DalvoLor.Maintenance
                     Environment.NewLine + string.Join(Environment.NewLine,
                     prerequisites.Select(c => c.Definition.DisplayName + "：" + c.Definition.InstallUri)));
             }
-            var siblingProof = new PlatformStateStore(PlatformLocations.StateRoot);
-            ReleasePolicy.ValidateTransition(plan.Product, siblingProof.Read(plan.Product.ProductKey));
+            var stateStore = new PlatformStateStore(PlatformLocations.StateRoot);
+            ReleasePolicy.ValidateTransition(plan.Product, stateStore.Read(plan.Product.ProductKey));
             plan.VerifyInputs();
             if (args[0].Equals("--check-integrated-photo", StringComparison.OrdinalIgnoreCase)) return;
             if (args[0].Equals("--prepare-integrated-photo", StringComparison.OrdinalIgnoreCase))
@@ -594,7 +593,7 @@ namespace DalvoLor.Maintenance
                 {
                     throw new InvalidOperationException("缺少安装目标目录。");
                 }
-                var state = siblingProof.Read(plan.Product.ProductKey);
+                var state = stateStore.Read(plan.Product.ProductKey);
                 var additionalRoots = new List<string>();
                 foreach (var root in new[] { state?.InstallationRoot, state?.PreviousInstallationRoot })
                 {
@@ -616,8 +615,7 @@ namespace DalvoLor.Maintenance
             }
             var store = new RuntimePackStore();
             plan.ImportBundles(store);
-            var appsRoot = new InstallLocationSettings(null).LoadAppsRoot();
-            var engine = new ProductTransactionEngine(appsRoot, siblingProof, store,
+            var engine = new ProductTransactionEngine(new InstallLocationSettings(null).LoadAppsRoot(), stateStore, store,
                 null, source);
             var activated = engine.Install(plan.Product, plan.Route, new Dictionary<string, string>(),
                 null, null, null, plan.ObjectsRoot, plan.RevalidateSelection);
