@@ -268,7 +268,6 @@ namespace DalvoLor
         public static SoftwareCatalog VerifyEnvelope(string envelopeText,
                                                      CatalogSource source)
         {
-            var serializer = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 };
             return ReadJson<SoftwareCatalog>(VerifyPayload(envelopeText, source))
                    ?? throw new InvalidDataException("远程软件目录正文无效。");
         }

@@ -84,11 +84,11 @@ namespace DalvoLor
             {
                 // Snapshots without bytes are copied as-is and checked against the captured hash;
                 // JSON snapshots are parsed and have their source paths rewritten.
-                for (int i = 0; i < snapshots.Count; i++) { var source = snapshots.Keys.ElementAt(i); var target = Path.Combine(pending, Relative(sourceState, source)); var bytes2 = snapshots.Values.ElementAt(i).Bytes;
+                for (int i = 0; i < snapshots.Count; i++) { var source = snapshots.Keys.ElementAt(i); var target = Path.Combine(pending, Relative(sourceState, source)); var snapshotBytes = snapshots.Values.ElementAt(i).Bytes;
                     // Rewriting a record that has a .sig file beside it would break its signature,
                     // so the whole import stops instead.
-                    if (bytes2 == null) Copy(source, target, snapshots.Values.ElementAt(i).Hash);
-                    else { var document = serializer.DeserializeObject(JsonText(bytes2)); bool changed = false; document = Rewrite(document, sourceProgram, targetProgram, sourceState, targetState, ref changed); if (changed) { if (File.Exists(source + ".sig")) throw new InvalidDataException("签名安装记录需要单独迁移，原安装保持不变。"); bytes2 = new UTF8Encoding(false).GetBytes(serializer.Serialize(document)); } WriteNew(target, bytes2); }
+                    if (snapshotBytes == null) Copy(source, target, snapshots.Values.ElementAt(i).Hash);
+                    else { var document = serializer.DeserializeObject(JsonText(snapshotBytes)); bool changed = false; document = Rewrite(document, sourceProgram, targetProgram, sourceState, targetState, ref changed); if (changed) { if (File.Exists(source + ".sig")) throw new InvalidDataException("签名安装记录需要单独迁移，原安装保持不变。"); snapshotBytes = new UTF8Encoding(false).GetBytes(serializer.Serialize(document)); } WriteNew(target, snapshotBytes); }
                 }
                 // The receipt is written inside the pending folder, so it appears in the target
                 // only when the whole state commits.

@@ -378,8 +378,8 @@ namespace DalvoLor
             var found = new List<ProcessIdentity>();
             const string query = "SELECT ProcessId, Name, ExecutablePath FROM Win32_Process";
             using (var searcher = new ManagementObjectSearcher(query))
-            using (var ownedProcesses = searcher.Get())
-            foreach (ManagementObject process in ownedProcesses)
+            using (var allProcesses = searcher.Get())
+            foreach (ManagementObject process in allProcesses)
             using (process)
             {
                 var name = Convert.ToString(process["Name"]) ?? "";

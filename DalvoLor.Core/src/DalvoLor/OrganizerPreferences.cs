@@ -106,8 +106,7 @@ namespace DalvoLor
         public static OrganizerPreferences FromReply(Dictionary<string, object> reply, string mode, bool autostart, bool qqSettingsAvailable = true)
         {
             if (!ValidSource(mode)) throw new InvalidDataException("整理接收来源无效。");
-            var value = new OrganizerPreferences { ReceiveSource = mode, Autostart = autostart, QqSettingsAvailable = qqSettingsAvailable, Settings = reply.ContainsKey("settings") && reply["settings"] is Dictionary<string, object> item ? ProjectSettings(item) : new Dictionary<string, object>() };
-            return value;
+            return new OrganizerPreferences { ReceiveSource = mode, Autostart = autostart, QqSettingsAvailable = qqSettingsAvailable, Settings = reply.ContainsKey("settings") && reply["settings"] is Dictionary<string, object> item ? ProjectSettings(item) : new Dictionary<string, object>() };
         }
 
         public static Dictionary<string, object> ActivationPayload(OrganizerPreferences value, string mode)

@@ -115,8 +115,7 @@ namespace DalvoLor {
                 if(info.Length>4L*1024*1024)throw new System.IO.InvalidDataException();
                 byte[] protectedBytes=System.IO.File.ReadAllBytes(Journal);
                 byte[] plain=System.Security.Cryptography.ProtectedData.Unprotect(protectedBytes,null,System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                var restored=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Snapshot>(System.Text.Encoding.UTF8.GetString(plain));
-                state=restored??new Snapshot();
+                state=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Snapshot>(System.Text.Encoding.UTF8.GetString(plain))??new Snapshot();
                 // Limits match those enforced at runtime (512 pending, 2048 remembered ids); a
                 // journal that exceeds them or belongs to another account counts as corrupt.
                 if(state.AccountId!=account||state.Items==null||state.Delivered==null||state.Rejected==null||state.Items.Count>512||state.Delivered.Count>2048||state.Rejected.Count>2048)throw new System.IO.InvalidDataException();

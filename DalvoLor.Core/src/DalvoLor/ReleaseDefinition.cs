@@ -49,11 +49,11 @@ public static class ReleasePolicySnapshot {
                 string activePath = Path.Combine(root, "release-policy-envelope.json");
                 bool sameActive = false;
                 if (File.Exists(activePath)) {
-                    string activeBytes = File.ReadAllText(activePath, Encoding.UTF8);
-                    sameActive = activeBytes == envelope;
+                    string activeText = File.ReadAllText(activePath, Encoding.UTF8);
+                    sameActive = activeText == envelope;
                     // An identical active file reuses the verified revision. Any other active file
                     // is verified again so its revision can be compared with the incoming one.
-                    long activeRevision = sameActive ? revision : CatalogSecurity.VerifiedPolicyRevision(activeBytes, source);
+                    long activeRevision = sameActive ? revision : CatalogSecurity.VerifiedPolicyRevision(activeText, source);
                     CatalogUpdatePolicy.ValidateRemoteVersion(0, activeRevision, revision, sameActive);
                 }
                 string snapshot = Path.Combine(root, "policy-snapshots", hash, "release-policy-envelope.json");
