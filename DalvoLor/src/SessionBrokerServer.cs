@@ -608,7 +608,7 @@ namespace DalvoLor
                     }
                     try
                     {
-                        var cachedAccount = await accountApi.MeAsync(token).ConfigureAwait(false);
+                        var currentAccount = await accountApi.MeAsync(token).ConfigureAwait(false);
                         // A fresh feedback service is created for each submission and disposed at
                         // the end.
                         using (var productFeedback = new FeedbackService(true))
@@ -669,7 +669,7 @@ namespace DalvoLor
                                 draft,
                                 ProductDisplayName(request.ProductKey),
                                 request.ClientVersion,
-                                new AccountSession { Token = token, Account = cachedAccount },
+                                new AccountSession { Token = token, Account = currentAccount },
                                 cancellationToken).ConfigureAwait(false);
                             return new SessionBrokerResponse
                             {
