@@ -159,6 +159,32 @@ namespace DalvoLor.Tests
         }
 
         [Fact]
+        public async Task AnInterruptedFontSettingsDownloadIsAConflictOnTheNextAutomaticRun()
+        {
+            const string core = "{\"schemaVersion\":1,\"categories\":[],\"assignments\":{}}";
+            const string preview = "{\"text\":\"\",\"size\":28}";
+            string cloudSettings = "{\"schemaVersion\":1,\"categories\":[{\"id\":\"c1\",\"name\":\"常用\"}],\"assignments\":{},\"preview\":" + preview + "}";
+            using (var folders = new TempFolders())
+            using (var server = new LocalServer(request => (200, "{\"revision\":4,\"settings\":" + cloudSettings + ",\"updatedAt\":\"2026-12-17\"}")))
+            using (var sync = new FontSettingsSync(server.Handler(), folders.Path("sync")))
+            {
+                // The owner record and the baseline already belong to this account; only the cloud changed since.
+                string hash = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("a-1"))).Replace("-", "").ToLowerInvariant();
+                folders.Write("sync/local-owner.json", "{\"schemaVersion\":1,\"accountHash\":\"" + hash + "\",\"pending\":false}");
+                folders.Write("sync/" + hash + ".json", "{\"schemaVersion\":1,\"accountId\":\"a-1\",\"revision\":3,\"settings\":{\"schemaVersion\":1,\"categories\":[],\"assignments\":{},\"preview\":" + preview + "}}");
+                Func<CancellationToken, Task<Dictionary<string, object>>> export = _ => Task.FromResult(new Dictionary<string, object>
+                    { ["settings"] = FontSettingsSnapshot.Parse(core), ["localRevision"] = new string('a', 64) });
+                Func<Dictionary<string, object>> request = () => new Dictionary<string, object> { ["mode"] = "auto", ["preview"] = FontSettingsSnapshot.Parse(preview) };
+
+                await Assert.ThrowsAsync<IOException>(() => sync.ExecuteAsync("online-1", "a-1", request(), export,
+                    (settings, revision, cancellation) => throw new IOException("interrupted"), () => { }, CancellationToken.None));
+                var next = await sync.ExecuteAsync("online-1", "a-1", request(), export,
+                    (settings, revision, cancellation) => Task.CompletedTask, () => { }, CancellationToken.None);
+                Assert.Equal("conflict", next["status"]);
+            }
+        }
+
+        [Fact]
         public async Task EveryCatalogLoadIsBoundToItsPolicySnapshot()
         {
             using (var folders = new TempFolders())
