@@ -630,7 +630,8 @@ public sealed class CatalogService : IDisposable
                         throw new InvalidDataException(product.Name + " 的组件缺少有效长度或 SHA-256。");
                     ValidateRelative(component.TargetRelativePath);
                 }
-                ValidateRelative(product.EntryRelativePath);
+                if (!product.IsPlatformPlugin || !string.IsNullOrWhiteSpace(product.EntryRelativePath))
+                    ValidateRelative(product.EntryRelativePath);
             }
             ProductLifecycleAdapterFactory.ValidateProduct(product);
         }

@@ -206,6 +206,22 @@ namespace DalvoLor.Tests
             }
         }
 
+        [Fact]
+        public async Task AReadyPlatformPluginNeedsNoEntryPath()
+        {
+            using (var folders = new TempFolders())
+            {
+                var plugin = new SoftwareProduct
+                {
+                    ProductKey = "demo-plugin", Name = "demo-plugin", Version = "1.0.0", ReleaseSequence = 1, Status = "ready", InstallationKind = "platform-plugin",
+                    Routes = { new ProductRoute { Components = { new ProductComponent { ComponentId = "main", ArchiveType = "content-v1", TargetRelativePath = "demo", Files = { UserInstall.FileOf("demo.dll", Encoding.UTF8.GetBytes("demo"), Directory.CreateDirectory(folders.Path("objects")).FullName) } } } } }
+                };
+                folders.Write("programs/catalog.json", new JavaScriptSerializer().Serialize(new SoftwareCatalog { SchemaVersion = 2, CatalogVersion = 1, Products = { plugin } }));
+                using (var catalogs = new CatalogService(folders.Path("programs"), folders.Path("platform"), null, new PlatformStateStore(folders.Path("state"))))
+                    Assert.Equal("demo-plugin", (await catalogs.LoadAsync()).Catalog.Products.Single().ProductKey);
+            }
+        }
+
         /// <summary>The release policy URL: the signed policy with its ETag, 304 to a request that carries it.</summary>
         private sealed class PolicyServer : HttpMessageHandler
         {
