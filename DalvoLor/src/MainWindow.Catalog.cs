@@ -51,16 +51,16 @@ namespace DalvoLor
             // The account that owns this refresh. Later comparisons use the token string, and a
             // signed-out state reads as the empty string.
             var owner = session?.Token ?? "";
-            // Drops a catalog left over from another account before loading, so the list never
-            // shows the previous account's products while the refresh runs.
-            InvalidateCatalogForCurrentAccount();
-            catalogRefreshInProgress = true;
-            SendCatalogRefreshState(true);
-            PlatformDiagnosticLog.WriteUser(
-                "catalog-refresh-started", "request", "refresh-catalog", trigger, null,
-                "attempt=" + attempt);
             try
             {
+                // Drops a catalog left over from another account before loading, so the list never
+                // shows the previous account's products while the refresh runs.
+                InvalidateCatalogForCurrentAccount();
+                catalogRefreshInProgress = true;
+                SendCatalogRefreshState(true);
+                PlatformDiagnosticLog.WriteUser(
+                    "catalog-refresh-started", "request", "refresh-catalog", trigger, null,
+                    "attempt=" + attempt);
                 // Checked again because the window may have been sent to the background while this
                 // call waited on the gate.
                 if (foregroundOnly && !CanRefreshForegroundWorkspace()) return false;
