@@ -142,7 +142,8 @@ namespace DalvoLor
                                 context.UserSid, context.SessionId,
                                 ApprovedUpdateBatch.FileHash(context.PlatformExecutable),
                                 ApprovedUpdateBatch.FileHash(Path.Combine(
-                                    hostRoot, "DalvoLor.Core.dll")), true);
+                                    hostRoot, "DalvoLor.Core.dll")),
+                                PlatformRuntimeIdentity.IsOnlineTest);
                             // The helper is opened and held before its length and hash are
                             // checked. Writers are then blocked from changing what was measured.
                             var helper = new FileStream(
