@@ -281,9 +281,10 @@ namespace DalvoLor {
         }
 
         /// <summary>
-        /// The settings window is closed before hiding so it does not outlive its hidden owner.
+        /// The settings window and the external dialog are closed before hiding so they do not
+        /// outlive their hidden owner.
         /// </summary>
-        internal void HideWorkspace() { settingsWindow?.Close(); SendSettingsMessage(new { type = "font-hide" }); Hide(); }
+        internal void HideWorkspace() { settingsWindow?.Close(); if (nativeSettingsShown) { PublishNativeSettings("native-font-settings-closed"); nativeSettingsShown = false; } SendSettingsMessage(new { type = "font-hide" }); Hide(); }
         internal void CloseForShutdown() { closed = true; Close(); }
     }
 
